@@ -1,0 +1,114 @@
+using Torritix.Client.Framework.Common.Annotations;
+using Torritix.Client.Framework.Interfaces;
+using Torritix.TechHub.Analytics.AlertManager.Interfaces;
+using Torritix.TechHub.Common.Interfaces;
+using Torritix.TechHub.Common.PluginInterfaces.Analytics;
+using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
+using Torritix.TechHub.Common.Utilities;
+using Torritix.TechHub.Metadata.Interfaces;
+using Torritix.TechHub.Sdk.Common;
+using Torritix.TechHub.Sdk.Common.Identifiers;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces;
+using Torritix.TechHub.Sdk.Common.Processors.Commands;
+using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
+
+namespace Torritix.TechHub.Analytics.AlertManager;
+
+
+/// <summary>
+/// Manages alerts.
+/// </summary>
+// ReSharper disable once ClassNeverInstantiated.Global
+public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
+{
+  /// <summary>
+  /// Called to run callbacks for real-time alerts. This is called by the base class for real-time data types, and will
+  /// only be called after new data is added to the database.
+  /// </summary>
+  /// <param name="metadata">The metadata for the data type. It should be one that has real-time alert
+  /// callbacks.</param>
+  /// <param name="ct">Used to cancel the task.</param>
+  protected override async Task RunRealTimeAlertAsync(IAlertDatatypeMetadata metadata, CancellationToken ct)
+  {
+    var dependencies = await dependenciesPerformance.MeasureExecutionAsync(() =>
+                                                                             Task.FromResult(GetDependencies(datatypeId)));
+
+    var start = dependencies.Keys.FirstOrDefault(k => k.Item2 == datatypeId);
+
+    var startDependencies =
+      (await _instrumentationDm.RetrieveCollectionDataIdsAsync(datatypeId, data, ct)
+                               .ToListAsync(cancellationToken: ct));
+
+    dependencies[start]
+     .AddRange(data.Zip(startDependencies,
+                        (d, id) => (d, id))
+                   .Select(s => new DependencySample
+                                  { Data = s.Item1,
+                                    Id   = s.id }));
+
+    // Find real-time alerts for this data type, and add them to the database.
+    var       parametersByAppId = new Dictionary<ClientAppId, List<(IAlertParameters, IAlertDatatypeItem)>>();
+
+    foreach (var (key, requests) in _customAlertRequests.Where(kvp => kvp.Key.DatatypeId == metadata.DatatypeId))
+    {
+      var dict = requests.ToDictionary(x => x.ClientAppId, x => x.Parameters);
+
+      var parametersByClient = GetParametersByClient(key, dict);
+
+      try
+      {
+        var alerts = performance.MeasureExecution(() => RunCustomAlerts(key, parametersByClient));
+
+        foreach (var (clientAppId, alert) in alerts)
+        {
+          _ = parametersByAppId.TryAdd(clientAppId, []);
+
+          if (parametersByAppId.ContainsKey(clientAppId))
+          {
+            parametersByAppId[clientAppId]
+              .AddRange(alert);
+          }
+        }
+      }
+      finally
+      {
+        this.Log(performance, "Run Alert");
+      }
+    }
+
+
+    if (!parametersByAppId.Any() || parametersByAppId.All(kvp => kvp.Value.Any() == false))
+    {
+      _log.Info($"No real-time alerts for {metadata.DatatypeId}");
+
+      return;
+    }
+
+    var datatypeItems = parametersByAppId.SelectMany(kvp => kvp.Value);
+
+    // Save the alert
+    var dataRecords = this.UpdateDatatypeItems(datatypeItems, metadata, default, default, dependencies);
+
+    CallbackClientAlerts(metadata.DatatypeId,
+                         parametersByAppId.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.AsEnumerable()));
+    
+    var depCount = dependencies.Values.SelectMany(l => l)
+                               .Count();
+    
+    var ds = parametersByAppId.SelectMany(kvp => kvp.Value.Select(x => (kvp.Key, x.Item1, x.Item2)))
+                              .GroupBy(t => t.Item2)
+                              .SelectMany(x => x.Select(t => (new ItemAndAppIds<IAlertDatatypeItem>(t.Item3,
+                                                                                                    x.Select(d => d.Item1)),
+                                                              x.Key)));
+
+    await _analyticsDm.SaveAlertDatatypeAsync(metadata.DatatypeId, ds, ct);
+
+    // Save the data records, the data records created by this alert, and the data-related data-records used for this alert:
+    var count = await _analyticsDm.AddCollectionAndAnalysisAlertIdsAsync(dataRecords, dependencies.Values.SelectMany(x => x.Select(s => (GetDependencyType(s.Data), s.Id))), ct);
+
+    if (count != depCount)
+    {
+      _log.Warning($"Only added {count}/{depCount} to the database!");
+    }
+  }
+}

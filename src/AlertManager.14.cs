@@ -1,0 +1,125 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Torritix.TechHub.Common;
+using Torritix.TechHub.Common.PluginInterfaces;
+using Torritix.TechHub.Common.PluginInterfaces.Analytics;
+using Torritix.TechHub.Common.Utilities.Extensions;
+using Torritix.TechHub.Metadata.Interfaces;
+using Torritix.TechHub.Sdk.Common.Identifiers;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
+using Torritix.TechHub.Sdk.Exceptions;
+using Torritix.TechHub.Sdk.Metadata;
+
+namespace Torritix.TechHub.Analytics.AlertManager;
+
+public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
+{
+    private async Task LoadConfigurationProfilesAsync(CancellationToken ct)
+    {
+        if (this._profilesLoaded)
+        {
+            return;
+        }
+
+        try
+        {
+            using IDisposable _ = await this._profilesSync.SpinAsync(ct: ct);
+
+            if (!this._profilesLoaded)
+            {
+                if (this._analyticsDm is null)
+                {
+                    throw new PluginNotReadyException("The Data Manager dependency has not been initialized yet");
+                }
+
+                List<IConfigurationProfile> profiles = await this._analyticsDm.LoadConfigurationProfilesAsync(ct: ct);
+                foreach (IConfigurationProfile profile in profiles.Where(p => p.State == ProfileState.Active))
+                {
+                    foreach (DatatypeId datatypeId in profile.DatatypeIds)
+                    {
+                        //make sure it's actually registered as an alert datatype
+                        IAlertDatatypeMetadata? metadata = this.GetMetadata(datatypeId);
+                        if (metadata is null)
+                        {
+                            this._log.Info($"{datatypeId} is not an alert datatypeId");
+                            continue;
+                        }
+
+                        try
+                        {
+                            //if it's publisher managed, set the state to enabled
+                            if (metadata.AlertType == Torritix.TechHub.Metadata.Interfaces.AlertType.PublisherManaged)
+                            {
+                                await this.SetDatatypeStateInternalAsync(datatypeId, DatatypeState.Enabled, UserRole.Custom, ct: ct);
+                                this._log.Info($"Enabled datatype {datatypeId} for profile {profile.ProfileName}");
+                                continue;
+                            }
+
+                            //otherwise, we need to tell the publisher to inform us when events occur - ie a custom alert request...
+                            CustomAlertRequestData customAlertRequestData = new CustomAlertRequestData(new ClientAppId(profile.ProfileId.ToString()), datatypeId, ItemId.All, metadata.DefaultAlertParameters, Timeout.InfiniteTimeSpan);
+                            await this.RegisterCustomAlertRequestInternalAsync(customAlertRequestData, DatabaseBehavior.DoNotStore, ct: ct);
+                            this._log.Info($"Requested datatype {datatypeId} for profile {profile.ProfileName}");
+                        }
+                        catch (Exception ex)
+                        {
+                            this._log.Error($"Failed to submit configuration profile custom alert request for datatypeId {datatypeId}").Debug(ex);
+                        }
+                    }
+                }
+
+                this._profilesLoaded = true;
+            }
+        }
+        catch (Exception ex)
+        {
+            this._log.Warning($"An exception occurred during {nameof(LoadConfigurationProfilesAsync)}: {ex}");
+        }
+    }
+
+    private async Task LoadCustomAlertsAsync(CancellationToken ct)
+    {
+        IEnumerable<CustomAlertRequestData> customRequests = await this._analyticsDm.LoadCustomAlertRequestsAsync(ct: ct);
+
+        //check for expired requests
+        List<CustomAlertRequestData> requestsToRemove = new List<CustomAlertRequestData>();
+        bool IsRequestExpired(CustomAlertRequestData r)
+        {
+            if (r.Expires <= DateTimeOffset.UtcNow)
+            {
+                this._log.Trace(r.DatatypeId, $"Already expired request - the historical request with id {r.RequestId} will be removed from the database and not resubmitted");
+                requestsToRemove.Add(r);
+                return true;
+            }
+
+            return false;
+        }
+
+        foreach (CustomAlertRequestData request in customRequests)
+        {
+            if (IsRequestExpired(request))
+            {
+                continue;
+            }
+
+            await this.RegisterCustomAlertRequestInternalAsync(request, DatabaseBehavior.DoNotStore, ct: ct);
+        }
+
+        await Task.Run(async () =>
+        {
+            foreach (CustomAlertRequestData request in requestsToRemove)
+            {
+                try
+                {
+                    await this._analyticsDm.RemoveCustomAlertRequestAsync(request.RequestId, ct: ct);
+                }
+                catch (Exception ex)
+                {
+                    this._log.Error($"Failed to remove custom alert request with id {request.RequestId}: {ex}");
+                }
+            }
+        });
+    }
+}
