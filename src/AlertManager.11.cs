@@ -16,6 +16,7 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.Utilities;
 using Newtonsoft.Json;
+using Torritix.TechHub.Analytics.Common;
 
 namespace Torritix.TechHub.Analytics.AlertManager;
 
@@ -27,7 +28,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     /// <summary>
     /// Utility function for getting the stored daily alerts that match the cached parameters from the data manager.
     /// </summary>
-    internal async Task<List<IAlertDatatypeItem>> CheckCacheOrDataManagerAsync( SubscriptionKey cacheKey, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct )
+    private async Task<List<IAlertDatatypeItem>> CheckCacheOrDataManagerAsync( CacheKey cacheKey, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, CancellationToken ct )
     {
         // Records for the requested item, or for any item when itemId.IsAll, are grouped by
         // AlertId, and only the group whose latest Timestamp is greatest is kept. For example,

@@ -24,6 +24,7 @@ using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
 using DCF.Data.Client.Reader.Interfaces;
 using DCF.Data.Model.Query;
+using Torritix.TechHub.Analytics.Common;
 
 namespace Torritix.TechHub.Analytics.AlertManager
 {

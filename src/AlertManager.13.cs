@@ -11,6 +11,8 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.Processors.Commands;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
+using Torritix.TechHub.Analytics.Common;
+using Torritix.TechHub.Sdk.Common.Utilities;
 
 namespace Torritix.TechHub.Analytics.AlertManager;
 
@@ -28,10 +30,10 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
   /// <param name="metadata">The metadata for the data type. It should be one that has real-time alert
   /// callbacks.</param>
   /// <param name="ct">Used to cancel the task.</param>
-  protected override async Task RunRealTimeAlertAsync(IAlertDatatypeMetadata metadata, CancellationToken ct)
+  private async Task HandleAlert(IAlertDatatypeMetadata metadata, DatatypeId datatypeId, IEnumerable<ICollectionDatatypeItem> data, Performance performance, Performance dependenciesPerformance, CancellationToken ct)
   {
     var dependencies = await dependenciesPerformance.MeasureExecutionAsync(() =>
-                                                                             Task.FromResult(GetDependencies(datatypeId)));
+                                                                             GetMetadataAnalyticDataAsync(metadata, ct));
 
     var start = dependencies.Keys.FirstOrDefault(k => k.Item2 == datatypeId);
 
@@ -53,11 +55,11 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     {
       var dict = requests.ToDictionary(x => x.ClientAppId, x => x.Parameters);
 
-      var parametersByClient = GetParametersByClient(key, dict);
+      var parametersByClient = AggregateParameterInstances(key, dict);
 
       try
       {
-        var alerts = performance.MeasureExecution(() => RunCustomAlerts(key, parametersByClient));
+        var alerts = performance.MeasureExecution(() => RunAlertInternal(metadata, key.ItemId, parametersByClient, dependencies, ct));
 
         foreach (var (clientAppId, alert) in alerts)
         {

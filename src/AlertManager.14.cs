@@ -12,6 +12,8 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
+using Torritix.TechHub.Analytics.Common;
+using Torritix.TechHub.Analytics.AlertManager.Interfaces;
 
 namespace Torritix.TechHub.Analytics.AlertManager;
 
@@ -79,47 +81,4 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         }
     }
 
-    private async Task LoadCustomAlertsAsync(CancellationToken ct)
-    {
-        IEnumerable<CustomAlertRequestData> customRequests = await this._analyticsDm.LoadCustomAlertRequestsAsync(ct: ct);
-
-        //check for expired requests
-        List<CustomAlertRequestData> requestsToRemove = new List<CustomAlertRequestData>();
-        bool IsRequestExpired(CustomAlertRequestData r)
-        {
-            if (r.Expires <= DateTimeOffset.UtcNow)
-            {
-                this._log.Trace(r.DatatypeId, $"Already expired request - the historical request with id {r.RequestId} will be removed from the database and not resubmitted");
-                requestsToRemove.Add(r);
-                return true;
-            }
-
-            return false;
-        }
-
-        foreach (CustomAlertRequestData request in customRequests)
-        {
-            if (IsRequestExpired(request))
-            {
-                continue;
-            }
-
-            await this.RegisterCustomAlertRequestInternalAsync(request, DatabaseBehavior.DoNotStore, ct: ct);
-        }
-
-        await Task.Run(async () =>
-        {
-            foreach (CustomAlertRequestData request in requestsToRemove)
-            {
-                try
-                {
-                    await this._analyticsDm.RemoveCustomAlertRequestAsync(request.RequestId, ct: ct);
-                }
-                catch (Exception ex)
-                {
-                    this._log.Error($"Failed to remove custom alert request with id {request.RequestId}: {ex}");
-                }
-            }
-        });
-    }
 }

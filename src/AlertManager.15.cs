@@ -113,54 +113,6 @@ namespace Torritix.TechHub.Analytics.AlertManager {
             }
         }
 
-        private async Task LoadCustomAlertsAsync(CancellationToken ct) {
-            try {
-                if (_customAlertsLoaded) {
-                    return;
-                }
-
-                using var _ = await _customAlertsSync.SpinAsync(Timeout.InfiniteTimeSpan, ct);
-
-                if (_customAlertsLoaded) {
-                    return;
-                }
-
-                if (_analyticsDm is null) {
-                    throw new PluginNotReadyException("The Data Manager dependency has not been initialized yet");
-                }
-
-                _log.Trace($"{nameof(LoadCustomAlertsAsync)}: Attempting to load collection requests");
-
-                IEnumerable<CustomAlertRequestData>? collectionRequests = await _analyticsDm.LoadCustomAlertRequestsAsync(ct);
-                // A null or empty result counts as fully restored.
-                if (collectionRequests?.Count() is null or 0) {
-                    _log.Info("No custom alert requests to restore");
-                    _customAlertsLoaded = true;
-                    return;
-                }
-
-                foreach (var request in collectionRequests) {
-                    try {
-                        // The stored parameters are JSON text. They are deserialized into the
-                        // concrete parameter type named by the datatype's metadata, and the
-                        // original request id, received time and duration are kept.
-                        CustomAlertRequestData requestData =
-                            CustomAlertRequestData.Create(request.ClientAppId, request.DatatypeId, request.ItemId, (IAlertParameters)JsonConvert.DeserializeObject(request.ParametersString, GetMetadata(request.DatatypeId).AlertParametersType)!, request.RequestId, request.Received, request.Duration);
-
-                        // DoNotStore is used because these requests were just read from the store.
-                        await RegisterCustomAlertRequestInternalAsync(requestData, DatabaseBehavior.DoNotStore, ct);
-                    } catch (Exception e) {
-                        // One bad request is logged and skipped, so the others are still restored.
-                        _log.Error(e, "Failed to restore a custom alert request");
-                    }
-                }
-
-                _customAlertsLoaded = true;
-            } catch (Exception e) {
-                _log.Warning($"An exception occurred during {nameof(LoadCustomAlertsAsync)}: {e}");
-            }
-        }
-
         /// <summary>
         /// Perform initialization here.
         /// </summary>
@@ -200,7 +152,7 @@ namespace Torritix.TechHub.Analytics.AlertManager {
                     await LoadCustomAlertsAsync(_tokenSource.Token);
                 }
 
-                if (_profilesLoaded) {
+                if (!_profilesLoaded) {
                     await LoadConfigurationProfilesAsync(_tokenSource.Token);
                 }
             }

@@ -22,6 +22,7 @@ using Newtonsoft.Json.Linq;
 
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
+using Torritix.TechHub.Analytics.Common;
 
 namespace Torritix.TechHub.Analytics.AlertManager
 {
@@ -33,18 +34,6 @@ namespace Torritix.TechHub.Analytics.AlertManager
     public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
     {
         #region Request handling
-
-        private enum DatabaseBehavior
-        {
-            /// <summary>
-            /// Store the custom alert request to the database.
-            /// </summary>
-            Store,
-            /// <summary>
-            /// Don't store the custom alert request to the database.
-            /// </summary>
-            DontStore
-        }
 
         /// <summary>
         /// Start the process of registering a custom alert request, but not yet saving it or marking it ready for execution.
@@ -136,16 +125,6 @@ namespace Torritix.TechHub.Analytics.AlertManager
         }
 
         #endregion
-
-        public async Task<CustomAlertRequestId> RegisterCustomAlertRequestAsync([DisallowNull]CustomAlertRequestData customAlertRequest, CancellationToken ct)
-        {
-            ArgumentNullException.ThrowIfNull(customAlertRequest);
-
-            await this._notificationSupport.WaitForStartAsync(ct);
-
-            using CancellationTokenSource cts = this.LinkToken(ct);
-            return await RegisterCustomAlertRequestInternalAsync(customAlertRequest, DatabaseBehavior.Store, cts.Token);
-        }
 
         public async Task<IEnumerable<IAlertDatatypeItem>> GetCachedAlertRequestResultAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, IAlertParameters parameters, CancellationToken ct)
         {

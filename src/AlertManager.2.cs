@@ -24,6 +24,7 @@ using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Exceptions.DataManager;
 using Newtonsoft.Json;
+using Torritix.TechHub.Analytics.Common;
 
 namespace Torritix.TechHub.Analytics.AlertManager {
     /// <summary>
@@ -34,53 +35,6 @@ namespace Torritix.TechHub.Analytics.AlertManager {
     public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager {
 
         #region AlertManager : Public methods
-
-        private async Task<CustomAlertRequestId> RegisterCustomAlertRequestInternalAsync(CustomAlertRequestData customAlertRequest, DatabaseBehavior behavior, CancellationToken ct) {
-            if (_analyticsDm == null) {
-                throw new PluginNotReadyException("The Data Manager dependency has not been initialized yet");
-            }
-
-            var metadata = GetMetadata(customAlertRequest.DatatypeId);
-            if (metadata.AlertType != AlertType.CustomParametersOnly) {
-                throw new InvalidOperationException($"Cannot create custom parameters for {metadata.Name} alerts of alert type {metadata.AlertType}");
-            }
-
-            var state = GetDatatypeStateInternal(metadata.DatatypeId);
-            ThrowIfDisabledDatatype(metadata.DatatypeId, state);
-            if (state == DatatypeState.Ready) {
-                _log.Info($"{nameof(RegisterCustomAlertRequestAsync)}: Marking datatype {metadata.DatatypeId} as {DatatypeState.Referenced} now that it has been requested.");
-                await SetDatatypeStateInternalAsync(metadata.DatatypeId, DatatypeState.Referenced, UserRole.Consumer, ct);
-            }
-
-            var request = await RegisterCustomAlertInMemoryAsync(customAlertRequest, metadata, ct);
-
-            if (behavior == DatabaseBehavior.Store) {
-                try {
-                    _log.Info($"Saving the request with id {request.RequestId} to the data manager...");
-                    await _analyticsDm.SaveCustomAlertRequestAsync(customAlertRequest, ct);
-
-                } catch (Exception ex) {
-                    _log.Error(ex, $"Failed to store the custom alert request to the database");
-                    try {
-                        // Rollback the subscription in memory since the database update failed.
-                        var sk = new SubscriptionKey(request.DatatypeId, request.ItemId);
-                        using (await _customAlertRequestsAccess.AcquireAsync(sk, ct)) {
-                            _customAlertRequests[sk].RemoveAll(r => r.RequestId == request.RequestId);
-                        }
-                    } catch (Exception e) {
-                        var exceptionEntry = $"Failed to fully rollback the custom alert request {request.RequestId}";
-                        _log.Error(exceptionEntry).Debug(e, exceptionEntry);
-                        throw new AggregateException(ex, e);
-                    }
-
-                    throw;
-                }
-            }
-
-            _log.Info($"Returning request ID {request.RequestId} to client app {request.ClientAppId}");
-            return request.RequestId;
-        }
-
 
         /// <summary>
         /// Performs the actual registration work of the custom alert request and placing it into memory and 

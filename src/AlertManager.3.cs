@@ -6,6 +6,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
     using System.Threading;
     using System.Threading.Tasks;
     using Torritix.TechHub.Analytics.AlertManager.Interfaces;
+    using Torritix.TechHub.Analytics.Common;
     using Torritix.TechHub.Common.PluginInterfaces;
     using Torritix.TechHub.Common.PluginInterfaces.Analytics;
     using Torritix.TechHub.Common.Utilities.Extensions;
@@ -19,82 +20,6 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
     public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
     {
-        private async Task SetDatatypeStateInternalAsync(DatatypeId datatypeId, DatatypeState state,
-                                                         UserRole role, CancellationToken ct)
-        {
-            if (AvailableDatatypeMetadata is null)
-            {
-                throw new DtpException("Cannot call SetDatatypeStateAsync before the collectors have been started.");
-            }
-
-            IAlertDatatypeMetadata metadata = GetMetadata(datatypeId) ??
-                                              throw new ArgumentException("No metadata corresponds to id datatypeId",
-                                                                          nameof(datatypeId));
-
-            //check current state
-            var previousState = default(DatatypeState);
-            using (await _datatypeStatesAccess.AcquireAsync(datatypeId, ct))
-            {
-                previousState = GetDatatypeStateInternal(datatypeId);
-            }
-            //make sure consumer role is allowed to change the state: only an admin can change to/from 'Dormant'
-            if (previousState == DatatypeState.Dormant || state == DatatypeState.Dormant)
-            {
-                if (role != UserRole.Admin)
-                {
-                    throw new ConfigurationException($"A caller with role {role} cannot change a " +
-                        $"datatype from/to {DatatypeState.Dormant}");
-                }
-            }
-
-            //if role is Admin, persist change to DB
-            if (role == UserRole.Admin)
-            {
-                try
-                {
-                    if (!await _analyticsDm.UpdateDatatypeStateAsync(datatypeId, state, ct))
-                    {
-                        throw new DtpException("The admin state change was not persisted to the DB");
-                    }
-                    //else => all good, DB was updated
-                }
-                catch (Exception e)
-                {
-                    _log.Error(e, "Failed to persist admin state change");
-                    throw;
-                }
-
-                if (metadata.AlertType == AlertType.Computed)
-                {
-                    //bounce any existing requests
-                    await ControlRequestsAsync(metadata, state, ct);
-                }
-            }
-
-            //All Good - carry on and activate the change
-
-            try
-            {
-                if (metadata.AlertType == AlertType.Computed && previousState == DatatypeState.Active && state == DatatypeState.Enabled
-                    && _customAlertRequests.Any(kvp => kvp.Key.DatatypeId == datatypeId && kvp.Value.Any()))
-                {
-                    _log.Info($"Ignoring request for {metadata.Name} to become dormant as it is currently enabled with active requests");
-                    return;
-                }
-                _datatypeStates[datatypeId] = state;
-            }
-            catch (Exception e)
-            {
-                _log.Error("Failed to change the state of a datatype").Debug(datatypeId, e);
-                throw;
-            }
-
-            if (DatatypeStateChanged is not null)
-            {
-                await DatatypeStateChanged.SafeInvokeAsync(this, new DatatypeStateChangedEventArgs(datatypeId, previousState, state));
-            }
-        }
-
         private DatatypeState GetDatatypeStateInternal(DatatypeId datatypeId)
         {
             if (!_datatypeStates.TryGetValue(datatypeId, out var state))
@@ -118,23 +43,23 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 if (newState == DatatypeState.Active && !defaultRequestShown)
                 {
                     //activation request from SuperAdmin => submit a default request
-                    await SubmitDefaultRequestAsync();
+                    await SubmitDefaultRequestAsync(metadata, ct);
                 }
                 else if (newState == DatatypeState.Enabled && defaultRequestShown)
                 {
                     //deactivation request from SuperAdmin => kill any running default request
-                    await RevokeDefaultRequestAsync();
+                    await RevokeDefaultRequestAsync(metadata, ct);
                 }
                 else if (newState == DatatypeState.Dormant)
                 {
                     //kill any default request
                     if (defaultRequestShown)
                     {
-                        await RevokeDefaultRequestAsync();
+                        await RevokeDefaultRequestAsync(metadata, ct);
                     }
 
                     //kill any existing (no defaults apply) custom requests
-                    await RevokeActiveCustomRequestsAsync();
+                    await RevokeActiveCustomRequestsAsync(metadata, ct);
                 }
             }
             catch (Exception e)
@@ -236,7 +161,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             {
                 var items = await dataManagerPerformance.MeasureExecutionAsync(async () =>
                 {
-                    return await ComputeAlertInternalAsync(clientAppId, GetMetadata(datatypeId), itemId, fromTime, toTime, ct);
+                    return await CheckCacheOrDataManagerAsync(clientAppId, datatypeId, itemId, fromTime, toTime, ct);
                 }); 
 
                 if (items.Any())

@@ -17,6 +17,7 @@ using Torritix.TechHub.Sdk.Common.Utilities;
 using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
+using Torritix.TechHub.Analytics.Common;
 
 namespace Torritix.TechHub.Analytics.AlertManager;
 
@@ -59,13 +60,13 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         {
             // build up the required dependencies for the specified datatype
             var dependencies = await analysisMessagePerformance.MeasureExecutionAsync(() =>
-                BuildDependenciesAsync(metadata, fromTime, toTime, ct));
+                GetDependenciesAsync(metadata, fromTime, toTime, ct));
 
             // run the supplied alerter using the dependencies
             // we return just the items here as thats what the caller is interested in, metadata about the
             // alert will be persisted by the line below
             var alertSet = performance
-                .MeasureExecution(() => RunComputedAlertAsync(itemId, parameters, dependencies))
+                .MeasureExecution(() => RunAnalysis(metadata, itemId, clientAppId, parameters, dependencies, ct))
                 .AsEnumerable();
 
             // if the set is empty and the current time is in range, there are no computed alerts to report,
@@ -118,7 +119,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
             }
 
             var observers = subscribedObservers?
-                .Where(kvp => kvp.Value.Parameters.Equals(parameters))
+                .Where(kvp => kvp.Value.Params.Equals(parameters))
                 .Select(kvp => kvp.Key)
                 .ToDictionary(k => k, _ => alertSet);
 
@@ -138,7 +139,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
 
             // save the collection and analysis ids for the alert
             var addedSampleCount = await _analyticsDm.AddCollectionAndAnalysisAlertIdsAsync(alertId,
-                dependencies.Values.SelectMany(x => x.Select(s => (dm(s.Data), s.Id))), ct);
+                dependencies.Values.SelectMany(x => x.Select(s => (GetDependencyType(s.Data), s.Id))), ct);
 
             // Until aggregator results are stored in a transactional manner, this might be possible.
             if (addedSampleCount != totalSampleCount)

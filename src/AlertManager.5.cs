@@ -90,9 +90,9 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
                     if (alerts.Any())
                     {
                         performance.TimerStart("Alert Handling");
-                        await HandleAlert(datatypeId,
+                        await HandleAlert(metadata, datatypeId,
                             data,
-                            alerts,
+                            performance, dependenciesPerformance,
                             ct);
                         performance.TimerStop();
                         lock (_log)

@@ -5,6 +5,7 @@
  * per datatype id, before the loop. Every alert is then given those same summaries, and the shared
  * id is returned.
  */
+using Torritix.TechHub.Analytics.AlertManager.Comparers;
 using Torritix.TechHub.Analytics.AlertManager.Interfaces;
 using Torritix.TechHub.Analytics.Common;
 using Torritix.TechHub.Common;

@@ -20,6 +20,7 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses;
 using Torritix.TechHub.Sdk.Metadata;
+using Torritix.TechHub.Analytics.Common;
 
 /// <summary>An analysis results processor plugin to generate alerts based on rules.</summary>
 [DtpPlugin("{9db632b8-6544-4bff-bc05-786db0b30f8f}", "Alert Manager Plugin", "Manages DTP alerts.")]
@@ -84,7 +85,17 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         IAlertParameters Params);
 
     // A record to represent a unique key for the cache.
-    private record CacheKey(DatatypeId DatatypeId, DateOnly Date, IAlertParameters Parameters);
+    private record CacheKey(DatatypeId DatatypeId, DateOnly Date, IAlertParameters Parameters)
+    {
+        // A key for an arbitrary window; it equals no daily key.
+        public CacheKey(ClientAppId clientAppId, DatatypeId datatypeId, DateTimeOffset fromTime, DateTimeOffset toTime, IAlertParameters parameters)
+            : this(datatypeId, DateOnly.FromDateTime(fromTime.LocalDateTime), parameters)
+        {
+            Window = (fromTime, toTime);
+        }
+
+        public (DateTimeOffset From, DateTimeOffset To)? Window { get; }
+    }
 
     // A record to represent a unique key for the running alerts.
     private record RunningAlertKey(DatatypeId DatatypeId, ItemId ItemId, DateOnly Date, IAlertParameters Parameters);
@@ -94,7 +105,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     /// </summary>
     /// <param name="datatypeId">The datatype which this observer is watching for.</param>
     /// <param name="alertManager">A reference to the parent <see cref="BaseAnalyticsManager{TPlugin, TMetadata}"/> for callbacks.</param>
-    private class DatatypeObserver(DatatypeId datatypeId, AlertManager alertManager) : IObserver<(DatatypeId, IEnumerable<ItemAndAppIds<ICollectionDatatypeItem>>)>
+    private class DatatypeObserver(DatatypeId datatypeId, AlertManager alertManager) : IObserver<(DatatypeId DatatypeId, IEnumerable<ItemAndAppIds<ICollectionDatatypeItem>> Items)>
     {
         private readonly DatatypeId _datatypeId = datatypeId;
         private readonly AlertManager _alertManager = alertManager;

@@ -351,7 +351,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
 
             if (!_runningAlertsAccess.TryAcquire(requestSpecificKey, out locked))
             {
-                var results = await WaitForRunningAlertAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, requestSpecificKey, alertDate, ct);
+                var results = await WaitForRunningAlertAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, requestSpecificKey, now => now >= to, ct);
                 if (results.Any())
                 {
                     // we were already awaiting this run.. let that out call complete, so we'll be done here
@@ -365,7 +365,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
             var runAllKey = new RunningAlertKey(datatypeId, ItemId.All, alertDate, parameters);
             if (itemId.IsSpecific && !_runningAlertsAccess.TryAcquire(runAllKey, out lockedAll))
             {
-                ranAllResult = await WaitForRunningAlertAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, runAllKey, alertDate, ct);
+                ranAllResult = await WaitForRunningAlertAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, runAllKey, now => now >= to, ct);
 
                 // we were already awaiting this run.. let that out call complete, so we'll be done here
                 if (ranAllResult.Any())
@@ -378,7 +378,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
             // if we're here with both locks still held, we're responsible for running the alert
 
             // first.. is the requested data already cached?
-            var cached = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, alertDate, ct);
+            var cached = await CheckForCachedDataAsync(clientAppId, datatypeId, itemId, from, to, cacheKey, now => now >= to, ct);
             if (cached.Any())
             {
                 _log.Debug($"Fulfilling {clientAppId} request for {datatypeId}{(itemId.IsSpecific ? $" and itemId {itemId}" : "")} from a previously cached or stored alert");
@@ -419,6 +419,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     public async Task<CustomAlertRequestId> RegisterCustomAlertRequestAsync(CustomAlertRequestData customAlertRequest,
                                                                             CancellationToken ct)
     {
+        ArgumentNullException.ThrowIfNull(customAlertRequest);
         await _notificationSupport.WaitForStartAsync(ct);
         using CancellationTokenSource linkedToken = _tokenSource.LinkToken(ct);
 

@@ -2,7 +2,7 @@
  * Keeps each data type's default alert subscription in step with its metadata, and serves alert
  * items from either the cache or the data manager. ControlRequestsAsync walks every data type's
  * metadata. When defaults are enabled, it registers one default request under the default app id.
- * When they are disabled, it cancels every custom request for that type and then the default.
+ * When they are disabled, it cancels the default and then every other request for that type.
  * _defaultsSubmitted records which types currently hold a default, so repeated passes neither
  * register twice nor cancel twice. Both retrieval overloads feed into CheckCacheOrDataStoreAsync,
  * which runs the supplied fetch, tags the results with the requesting app id and turns any failure
@@ -16,6 +16,7 @@ using System.Linq;
 using Torritix.Client.Framework.Common;
 using Torritix.Client.Framework.Common.Annotations;
 using Torritix.Client.Framework.Common.MessageBrokerClient;
+using Torritix.TechHub.Analytics.Common;
 using Torritix.TechHub.Common;
 using Torritix.TechHub.Common.Attributes;
 using Torritix.TechHub.Common.Exceptions;
@@ -62,6 +63,25 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     // again.
                     if (!_defaultsSubmitted[metadata.DatatypeId])
                     {
+                        await SubmitDefaultRequestAsync(metadata, ct);
+                    }
+                }
+                else
+                {
+                    // The default goes first, so that the custom requests left to cancel no
+                    // longer include it.
+                    if (_defaultsSubmitted[metadata.DatatypeId])
+                    {
+                        await RevokeDefaultRequestAsync(metadata, ct);
+                    }
+
+                    await RevokeActiveCustomRequestsAsync(metadata, ct);
+                }
+            }
+        }
+
+        private async Task SubmitDefaultRequestAsync(IAlertDatatypeMetadata metadata, CancellationToken ct)
+        {
                         // ItemId.All with an infinite timeout makes the default request cover
                         // every item of the type with no expiry.
                         CustomAlertRequestData requestData = new CustomAlertRequestData(_defaultAppId,
@@ -71,10 +91,10 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
                         _defaultsSubmitted[metadata.DatatypeId] = true;
                         _log.Info($"Successfully added default subscriber for {metadata.Name}");
-                    }
-                }
-                else
-                {
+        }
+
+        private async Task RevokeActiveCustomRequestsAsync(IAlertDatatypeMetadata metadata, CancellationToken ct)
+        {
                     // Both levels are copied with ToList, so that cancellations which change
                     // _customAlertRequests cannot break the enumeration in progress.
                     foreach (var (_, requests) in _customAlertRequests.Where(kvp => kvp.Key.DatatypeId == metadata.DatatypeId).ToList())
@@ -84,18 +104,16 @@ namespace Torritix.TechHub.Analytics.AlertManager
                             await CancelCustomAlertRequestAsync(request.ClientAppId, request.DatatypeId, request.ItemId, ct);
                         }
                     }
+        }
 
-                    // Clearing the flag after cancelling lets a later pass register the default
-                    // again if the metadata is re-enabled.
-                    if (_defaultsSubmitted[metadata.DatatypeId])
-                    {
+        private async Task RevokeDefaultRequestAsync(IAlertDatatypeMetadata metadata, CancellationToken ct)
+        {
+                        // Clearing the flag after cancelling lets a later pass register the default
+                        // again if the metadata is re-enabled.
                         await CancelCustomAlertRequestAsync(_defaultAppId, metadata.DatatypeId, ItemId.All, ct);
 
                         _defaultsSubmitted[metadata.DatatypeId] = false;
                         _log.Info($"Successfully removed default request for {metadata.Name}");
-                    }
-                }
-            }
         }
 
         private async Task<IEnumerable<IAlertDatatypeItem>> CheckCacheOrDataManagerAsync(ClientAppId clientAppId, DatatypeId datatypeId, 

@@ -1,0 +1,102 @@
+// Stand-in for the host framework's datatype metadata (not the real framework): the members the plugin reads.
+using Torritix.TechHub.Common.PluginInterfaces.Analytics;
+using Torritix.TechHub.Sdk.Common.Identifiers;
+using Torritix.TechHub.Sdk.Metadata;
+
+namespace Torritix.TechHub.Sdk.Metadata
+{
+    /// <summary>How a dependency's data reaches its consumer.</summary>
+    [Flags]
+    public enum RetrievalOptions
+    {
+        None = 0,
+        Historical = 1,
+        DotNetEvent = 2,
+    }
+
+    public interface IDatatypeMetadata
+    {
+        DatatypeId DatatypeId { get; }
+
+        string Name { get; }
+
+        Version Version => new(1, 0);
+
+        /// <summary>The datatypes this one is computed from.</summary>
+        IEnumerable<DependencyRulesBase> DependencyRules => [];
+    }
+
+    /// <summary>Implemented by datatype item classes, so that a rule's type names its datatype.</summary>
+    public interface IMetadataProvider<out T> where T : IDatatypeMetadata
+    {
+        T Metadata { get; }
+    }
+
+    /// <summary>A dependency on the datatype whose item class is <see cref="DatatypeType"/>.</summary>
+    public abstract class DependencyRulesBase
+    {
+        public required Type DatatypeType { get; init; }
+
+        public RetrievalOptions RetrievalOptions { get; init; }
+    }
+
+    public class DependencyRule : DependencyRulesBase;
+
+    public record DatatypeMetadata(DatatypeId DatatypeId, string Name) : IDatatypeMetadata;
+}
+
+namespace Torritix.TechHub.Metadata.Interfaces
+{
+    public enum AlertType
+    {
+        /// <summary>Clients may request alerts with their own parameters.</summary>
+        Custom = 1,
+        Computed,
+        /// <summary>The publisher raises the alerts itself; a profile only enables the datatype.</summary>
+        PublisherManaged,
+        /// <summary>Set on alert items that a run produced.</summary>
+        Production,
+    }
+
+    public interface IAlertDatatypeMetadata : IDatatypeMetadata
+    {
+        AlertType AlertType { get; }
+
+        DatatypeState DefaultState { get; }
+
+        IAlertParameters? DefaultAlertParameters { get; }
+
+        Type AlertParametersType { get; }
+
+        bool SubscribeDefaultAlerts { get; }
+
+        Guid PluginId { get; }
+
+        string PluginVersion { get; }
+    }
+
+    public class AlertDatatypeMetadata : IAlertDatatypeMetadata
+    {
+        public required DatatypeId DatatypeId { get; init; }
+
+        public required string Name { get; init; }
+
+        public Version Version { get; init; } = new(1, 0);
+
+        public IEnumerable<DependencyRulesBase> DependencyRules { get; init; } = [];
+
+        public AlertType AlertType { get; init; }
+
+        public DatatypeState DefaultState { get; init; } = DatatypeState.Ready;
+
+        public IAlertParameters? DefaultAlertParameters { get; init; }
+
+        public required Type AlertParametersType { get; init; }
+
+        public bool SubscribeDefaultAlerts { get; set; }
+
+        public Guid PluginId { get; init; }
+
+        public string PluginVersion { get; init; } = "1.0";
+    }
+}
