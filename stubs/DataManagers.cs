@@ -156,7 +156,7 @@ namespace Torritix.TechHub.Analytics.DataManager
         }
 
         /// <summary>Stores the request, its parameters as JSON.</summary>
-        public Task SaveCustomAlertRequestAsync(CustomAlertRequestData request, CancellationToken ct)
+        public virtual Task SaveCustomAlertRequestAsync(CustomAlertRequestData request, CancellationToken ct)
         {
             var stored = Copy(request, JsonConvert.SerializeObject(request.Parameters), default);
             lock (_sync) _requests[request.RequestId] = stored;

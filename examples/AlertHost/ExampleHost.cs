@@ -89,8 +89,9 @@ public sealed class ExampleHost
         AlertParametersType = typeof(ThresholdParameters),
     };
 
-    public ExampleHost()
+    public ExampleHost(AnalyticsDataManager? dataManager = null)
     {
+        DataManager = dataManager ?? new AnalyticsDataManager();
         foreach (var plugin in new object[] { DataManager, Instrumentation, new AnalysisManagerStandIn(), Streaming, Alerter })
         {
             Agent.Register(plugin);
@@ -99,7 +100,7 @@ public sealed class ExampleHost
 
     public AgentInstance Agent { get; } = new();
 
-    public AnalyticsDataManager DataManager { get; } = new();
+    public AnalyticsDataManager DataManager { get; }
 
     public InstrumentationDataManager Instrumentation { get; } = new();
 
