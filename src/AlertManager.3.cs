@@ -161,7 +161,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             {
                 var items = await dataManagerPerformance.MeasureExecutionAsync(async () =>
                 {
-                    return await CheckCacheOrDataManagerAsync(clientAppId, datatypeId, itemId, fromTime, toTime, ct);
+                    return await CheckCacheOrDataManagerAsync(cacheKey, datatypeId, itemId, fromTime, toTime, ct);
                 }); 
 
                 if (items.Any())
