@@ -24,7 +24,7 @@ namespace Torritix.TechHub.Analytics.AlertManager;
 public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
 {
   /// <summary>
-  /// Called to run callbacks for real-time alerts. This is called by the base class for real-time data types, and will
+  /// Called to run callbacks for real-time alerts. RunRealTimeAlertAsync calls it for each enabled datatype, and will
   /// only be called after new data is added to the database.
   /// </summary>
   /// <param name="metadata">The metadata for the data type. It should be one that has real-time alert

@@ -87,7 +87,8 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
                         new Dictionary<(Type plugin, DatatypeId datatypeId), List<DependencySample>>(),
                         ct);
 
-                    if (alerts.Any())
+                    // that run has neither client parameters nor samples; the streamed data is run with each client's below
+                    if (alerts.Any() || data.Any())
                     {
                         performance.TimerStart("Alert Handling");
                         await HandleAlert(metadata, datatypeId,

@@ -110,15 +110,4 @@ public class ComputedAlertTests
         Assert.Single(await plugin.GetCachedAlertRequestResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, From, To, new ThresholdParameters(0, 92), default));
         Assert.Equal(3, host.DataManager.Alerts.Count);
     }
-
-    private sealed class Observer : IObserver<IAlertDatatypeItem>
-    {
-        public List<IAlertDatatypeItem> Received { get; } = [];
-
-        public void OnNext(IAlertDatatypeItem value) => Received.Add(value);
-
-        public void OnCompleted() { }
-
-        public void OnError(Exception error) { }
-    }
 }
