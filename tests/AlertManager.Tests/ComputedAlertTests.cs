@@ -25,10 +25,7 @@ public class ComputedAlertTests
             new MemoryUsage { ItemId = new("srv1"), Timestamp = sampleTime.AddMinutes(1), Value = 90, Interval = TimeSpan.FromSeconds(2) },
             new MemoryUsage { ItemId = new("srv2"), Timestamp = sampleTime.AddMinutes(2), Value = 95 },
         ]);
-        var plugin = host.Start();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        await plugin.GetDatatypeStateAsync(Memory, cts.Token);
-        return plugin;
+        return await Started.StartAsync(host);
     }
 
     [Fact]

@@ -5,7 +5,6 @@ using Torritix.TechHub.Configuration;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Exceptions;
 using Xunit;
-using Plugin = Torritix.TechHub.Analytics.AlertManager.AlertManager;
 
 namespace AlertManager.Tests;
 
@@ -18,14 +17,6 @@ public class RequestTests
     private static readonly ClientAppId DefaultApp = new("{ef49f010-23d3-4ce6-9cfc-2921c82b8500}");
     private static readonly ThresholdParameters Limits = new(5, 50);
 
-    private static async Task<Plugin> StartAsync(ExampleHost host)
-    {
-        var plugin = host.Start();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        await plugin.GetDatatypeStateAsync(Disk, cts.Token);
-        return plugin;
-    }
-
     private static CustomAlertRequestData Request(ClientAppId app, DatatypeId datatypeId, string? item = null, TimeSpan? duration = null)
         => new(app, datatypeId, new ItemId(item), Limits, duration ?? Timeout.InfiniteTimeSpan);
 
@@ -33,7 +24,7 @@ public class RequestTests
     public async Task RegisterStoresSubmitDoesNotAndCancelReturnsToReady()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
 
         var stored = await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default);
         await plugin.SubmitCustomAlertRequestAsync(Request(OtherApp, Disk), default);
@@ -53,7 +44,7 @@ public class RequestTests
     {
         var dm = new FailingOnceDataManager();
         var host = new ExampleHost(dm);
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default);
 
         await Assert.ThrowsAsync<DuplicateRequestException>(() => plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default));
@@ -74,7 +65,7 @@ public class RequestTests
     public async Task OnlyFiniteRequestsExpire()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
 
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "c:", TimeSpan.FromMilliseconds(100)), default);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "d:", TimeSpan.Zero), default);
@@ -91,7 +82,7 @@ public class RequestTests
     public async Task CancelAllClientRequestsLeavesOtherClients()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "c:"), default);
         await plugin.RegisterCustomAlertRequestAsync(Request(OtherApp, Disk), default);
@@ -105,7 +96,7 @@ public class RequestTests
     public async Task DefaultRequestsFollowTheMetadata()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default);
         try
         {
@@ -131,7 +122,7 @@ public class RequestTests
     public async Task AdministratorStateChangesAreStoredAndControlTheRequests()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
         var changes = new List<(DatatypeState, DatatypeState)>();
         plugin.DatatypeStateChanged += (_, e) => changes.Add((e.PreviousState, e.CurrentState));
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk), default);
@@ -155,7 +146,7 @@ public class RequestTests
     public async Task AdminStateWatcherAppliesWhatIsWrittenUnderItsKey()
     {
         var host = new ExampleHost();
-        var plugin = await StartAsync(host);
+        var plugin = await Started.StartAsync(host);
 
         host.Agent.Settings.Write(Path.Join(host.Agent.RegKeyAppProduct!.Name, "AlertDatatypeState"), "Set", $"{Disk}=AdminDisabled");
 

@@ -23,10 +23,7 @@ public class SubscriptionTests
             new MemoryUsage { ItemId = new("srv1"), Timestamp = From.AddMinutes(1), Value = 90 },
             new MemoryUsage { ItemId = new("srv2"), Timestamp = From.AddMinutes(2), Value = 95 },
         ]);
-        var plugin = host.Start();
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        await plugin.GetDatatypeStateAsync(Memory, cts.Token);
-        return plugin;
+        return await Started.StartAsync(host);
     }
 
     [Fact]
