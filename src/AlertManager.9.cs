@@ -24,6 +24,8 @@ using Torritix.TechHub.Sdk.Common;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Exceptions;
+using Torritix.TechHub.Analytics.Common;
+using Torritix.TechHub.Sdk.Metadata;
 
 
 namespace Torritix.TechHub.Analytics.AlertManager

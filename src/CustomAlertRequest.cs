@@ -15,7 +15,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
     using Torritix.TechHub.Sdk.Common.Identifiers;
     using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 
-    internal sealed class CustomAlertRequest : ICustomAlertRequest
+    public sealed class CustomAlertRequest : ICustomAlertRequest
     {
         private readonly IDtpLog _log;
         private readonly CustomAlertRequestData _requestData;

@@ -35,7 +35,7 @@ public enum UserRole
 }
 
 /// <summary>The parameters an alerter runs with; implementations compare by value.</summary>
-public interface IAlertParameters;
+public partial interface IAlertParameters;
 
 public interface ICustomAlertRequest;
 

@@ -1,6 +1,9 @@
 // Stand-in for the host framework's analytics base and helpers (not the real framework): the base class that
 // finds the alerters and data managers through the agent, a per-key cache, and the admin state watcher.
+using System.Diagnostics.CodeAnalysis;
 using Torritix.Client.Framework.Agent;
+using Torritix.TechHub.Analytics.Common.BaseManager;
+using Torritix.TechHub.Analytics.Common.Emitters;
 using Torritix.TechHub.Analytics.AnalysisManager.Interfaces;
 using Torritix.TechHub.Analytics.DataManager.Interfaces;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
@@ -10,6 +13,7 @@ using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
+using Torritix.TechHub.Sdk.Exceptions;
 using Torritix.TechHub.Sdk.Metadata;
 
 namespace Torritix.TechHub.Analytics.Common;
@@ -107,7 +111,9 @@ public abstract class BaseAnalyticsManager<TPlugin, TMetadata>
         foreach (var rule in metadata.DependencyRules)
         {
             var datatypeId = ((IMetadataProvider<IDatatypeMetadata>)Activator.CreateInstance(rule.DatatypeType)!).Metadata.DatatypeId;
-            samples[(rule.DatatypeType, datatypeId)] = _instrumentationDm is { } dm ? await dm.GetSamplesAsync(datatypeId, fromTime, toTime, ct) : [];
+            samples[(rule.DatatypeType, datatypeId)] = _instrumentationDm is { } dm
+                ? (await dm.GetSamplesAsync(datatypeId, fromTime, toTime, ct)).Select(s => new DependencySample { Data = s.Data, Id = s.Id }).ToList()
+                : [];
         }
 
         return samples;
@@ -126,6 +132,81 @@ public abstract class BaseAnalyticsManager<TPlugin, TMetadata>
         _datatypeMetadataDict = StartedPlugins.SelectMany(p => p.GetDatatypeMetadata()).Cast<TMetadata>().ToDictionary(m => m.DatatypeId);
         AvailableDatatypeMetadata = _datatypeMetadataDict.Values.ToList();
     }
+
+    // The instrumentation analyses: the host hands the base the dependency info of new instrumentation, and the base runs
+    // PerformAnalyses over it with the framework's services, which the host registers with the agent.
+
+    /// <summary>A sample of a dependency as the analyses see it: its item, how it is retrieved and how many of its items.</summary>
+    public class DependencySample : Torritix.TechHub.Common.PluginInterfaces.Analytics.DependencySample
+    {
+        public DependencySample()
+        {
+        }
+
+        [SetsRequiredMembers]
+        public DependencySample(int datatypeCount, IInstrumentationItem source, Torritix.TechHub.Sdk.Metadata.RetrievalOptions retrievalOptions)
+        {
+            Data = source;
+            Source = source;
+            DatatypeCount = datatypeCount;
+            RetrievalOptions = (int)retrievalOptions;
+        }
+
+        [SetsRequiredMembers]
+        public DependencySample(IInstrumentationItem source, DatatypeRetrieval retrieval) : this(retrieval.Count, source, retrieval.Options)
+        {
+        }
+
+        public IInstrumentationItem Source { get; set; } = null!;
+
+        public int DatatypeCount { get; init; }
+
+        public int RetrievalOptions { get; init; }
+    }
+
+    /// <summary>A sample and the profile of the dependencies it feeds, each with its retrieval.</summary>
+    public class DependencyInfo(IInstrumentationItem source, IEnumerable<DependencySample> profile)
+    {
+        public IInstrumentationItem? Source { get; } = source;
+
+        public List<DependencySample> Profile { get; } = profile.ToList();
+    }
+
+    /// <summary>The scope an ingested collection has when it belongs under none.</summary>
+    protected const RetrievalScope invalidRetrievalScope = RetrievalScope.None;
+
+    /// <summary>The dependency info of the last analysis pass.</summary>
+    protected IReadOnlyList<DependencyInfo> CurrentDependencyInfo { get; private set; } = [];
+
+    protected MetadataProvider MetadataProvider => Service<MetadataProvider>();
+
+    protected ConfigurationManager ConfigurationManager => Service<ConfigurationManager>();
+
+    protected bool ProcessHistoricalAnalysis => ConfigurationManager.ProcessHistoricalAnalysis;
+
+    protected CollectionManager CollectionManager => Service<CollectionManager>();
+
+    protected SyntheticManager SyntheticManager => Service<SyntheticManager>();
+
+    protected AnalysisExecutionManager AnalysisExecutionManager => Service<AnalysisExecutionManager>();
+
+    /// <summary>The alerter manager over the started alerters and the emitters registered with the agent.</summary>
+    protected AlerterManager AlerterManager => new(StartedPlugins, MetadataProvider, _agent.GetPlugins<IEmitter>(), _instrumentationDm);
+
+    /// <summary>Called by the host with the dependency info of new instrumentation: holds it and runs the analyses over it.</summary>
+    public async Task AnalyzeDependenciesAsync(IEnumerable<DependencyInfo> dependencyInfo)
+    {
+        CurrentDependencyInfo = dependencyInfo.ToList();
+        await PerformAnalyses();
+    }
+
+    /// <summary>Analyses <see cref="CurrentDependencyInfo"/>.</summary>
+    protected virtual Task PerformAnalyses() => Task.CompletedTask;
+
+    /// <summary>Hands the alerts to the submission target.</summary>
+    protected Task SubmitOneItem(IAlertsDatatypeCollection alerts) => Service<AnalyticsSubmissionTarget>().SubmitAsync(alerts, _tokenSource.Token);
+
+    private T Service<T>() where T : class => _agent.GetPlugin<T>() ?? throw new PluginNotReadyException($"No {typeof(T).Name} is registered with the agent");
 }
 
 /// <summary>Keeps lists of items per key, with the time they were stored.</summary>

@@ -47,10 +47,13 @@ namespace Torritix.TechHub.Common.PluginInterfaces.Instrumentation
         AnalysisId AnalysisId { get; }
 
         DateTimeOffset FromTime { get; }
+
+        /// <summary>The collection item type the analysis is computed from.</summary>
+        Type SourceCollection { get; }
     }
 
     /// <summary>How many distinct collections fed an alert, and their summed intervals.</summary>
-    public record CollectionInfo(int Count, TimeSpan Duration);
+    public partial record CollectionInfo(int Count, TimeSpan Duration);
 
     /// <summary>The dates of the distinct analyses that fed an alert.</summary>
     public record AnalysisInfo(IEnumerable<DateOnly> Dates);

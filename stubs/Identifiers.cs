@@ -29,6 +29,9 @@ public record CustomAlertRequestId(Guid Value) : GuidIdentifier<CustomAlertReque
 public record AlertId(Guid Value) : GuidIdentifier<AlertId>(Value)
 {
     public override string ToString() => base.ToString();
+
+    /// <summary>The alert datatype the alert belongs to, where the one raising it tells.</summary>
+    public DatatypeId? DatatypeId { get; init; }
 }
 
 public record CollectionId(Guid Value) : GuidIdentifier<CollectionId>(Value)

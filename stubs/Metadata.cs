@@ -12,6 +12,11 @@ namespace Torritix.TechHub.Sdk.Metadata
         None = 0,
         Historical = 1,
         DotNetEvent = 2,
+        // The scopes of instrumentation analyses (RetrievalScope takes the same values).
+        Latest = 0x100,
+        Earliest = 0x200,
+        EarliestToLatest = 0x400,
+        All = 0x800,
     }
 
     public interface IDatatypeMetadata

@@ -7,7 +7,7 @@ using Torritix.TechHub.Sdk.Common.Identifiers;
 namespace Torritix.TechHub.Common.PluginInterfaces.Analytics;
 
 /// <summary>The limits a measurement must stay within.</summary>
-public record ThresholdParameters(double LowValue, double HighValue) : IAlertParameters;
+public partial record ThresholdParameters(double LowValue, double HighValue) : IAlertParameters;
 
 public class ThresholdAlerter(params IAlertDatatypeMetadata[] metadata) : IAlerter
 {
