@@ -1,4 +1,5 @@
 using Torritix.Client.Framework.Agent;
+using Torritix.TechHub.Analytics.Common.BaseManager;
 using Torritix.TechHub.Analytics.AnalysisManager.Interfaces;
 using Torritix.TechHub.Analytics.DataManager;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
@@ -91,7 +92,8 @@ public sealed class ExampleHost
 
     public ExampleHost()
     {
-        foreach (var plugin in new object[] { DataManager, Instrumentation, new AnalysisManagerStandIn(), Streaming, Alerter })
+        foreach (var plugin in new object[] { DataManager, Instrumentation, new AnalysisManagerStandIn(), Streaming, Alerter,
+                                              Collections, Synthetics, new AnalysisExecutionManager(), AlertConfiguration, Configuration, Submissions })
         {
             Agent.Register(plugin);
         }
@@ -104,6 +106,19 @@ public sealed class ExampleHost
     public InstrumentationDataManager Instrumentation { get; } = new();
 
     public DataStreamingSupport Streaming { get; } = new();
+
+    /// <summary>The framework's services for the instrumentation analyses.</summary>
+    public CollectionManager Collections { get; } = new();
+
+    public SyntheticManager Synthetics { get; } = new();
+
+    /// <summary>The configuration services (alert parameters) of the alert datatypes.</summary>
+    public MetadataProvider AlertConfiguration { get; } = new();
+
+    public ConfigurationManager Configuration { get; } = new();
+
+    /// <summary>Where the alerts of the instrumentation analyses and custom alerts are submitted.</summary>
+    public AnalyticsSubmissionTarget Submissions { get; } = new();
 
     public ThresholdAlerter Alerter { get; } = new(CpuTemperatureAlert, DiskUsageAlert, MemoryAlert, ServiceCrashAlert);
 
