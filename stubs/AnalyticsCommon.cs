@@ -1,5 +1,6 @@
 // Stand-in for the host framework's analytics base and helpers (not the real framework): the base class that
-// finds the alerters and data managers through the agent, a per-key cache, and the admin state watcher.
+// finds the alerters, data managers and analytics services through the agent and runs the instrumentation analyses,
+// a per-key cache, and the admin state watcher.
 using System.Diagnostics.CodeAnalysis;
 using Torritix.Client.Framework.Agent;
 using Torritix.TechHub.Analytics.Common.BaseManager;
