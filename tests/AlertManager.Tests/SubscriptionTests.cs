@@ -94,5 +94,5 @@ public class SubscriptionTests
         Assert.Equal(2, host.DataManager.AlertSamples[item.AlertId].Count);
     }
 
-    private sealed record OtherParameters : IAlertParameters;
+    private sealed record OtherParameters(double? LowValue = null, double? HighValue = null) : IAlertParameters;
 }
