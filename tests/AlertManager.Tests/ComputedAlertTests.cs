@@ -43,7 +43,8 @@ public class ComputedAlertTests
         Assert.All(items, i =>
         {
             Assert.Equal((From, To, AlertType.Production, 1.0), (i.FromTime, i.ToTime, i.AlertType, i.InputQuality));
-            Assert.Equal((MemoryUsage.Id, new CollectionInfo(3, TimeSpan.FromSeconds(4))), Assert.Single(i.CollectionDetails));
+            var (datatypeId, info) = Assert.Single(i.CollectionDetails);
+            Assert.Equal((MemoryUsage.Id, 3, TimeSpan.FromSeconds(4)), (datatypeId, info.Count, info.Duration));
         });
         Assert.Equal(items, host.DataManager.Alerts.Select(a => a.Item));
         Assert.Equal(3, host.DataManager.AlertSamples[alertId].Count(s => s.Type == DependencyType.Collection));
