@@ -63,6 +63,9 @@ using Torritix.TechHub.Common.PluginInterfaces.Output;
 using Torritix.TechHub.Common.Utilities;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses.Filter;
 using Torritix.TechHub.Sdk.Common.Utilities.BaseClasses.Filter.Implementations;
+using Torritix.Client.Framework.Agent;
+using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
+using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 
 namespace Torritix.TechHub.Analytics.AlertManager
 {
@@ -94,8 +97,9 @@ namespace Torritix.TechHub.Analytics.AlertManager
                            IAgentInfo agentInfo,
                            IHardwarePlatform hardwarePlatform,
                            IOperatingSystemInfo operatingSystemInfo)
-                 : base(serializationFactory, dataManager, factory)
+                 : this(AgentInstance.Current)
         {
+            UseServices(serializationFactory, dataManager, factory);
             _agentInfo = agentInfo;
             _hardwarePlatform = hardwarePlatform;
             _operatingSystemInfo = operatingSystemInfo;
@@ -119,13 +123,17 @@ namespace Torritix.TechHub.Analytics.AlertManager
         public static DatatypeId EventlogAlerterDatatypeId { get; } = new DatatypeId(Guid.Parse("{b359f15e-341e-432b-a545-dfcb3c4063f7}"));
 
         /// <summary>
+        /// Cancel all client requests from the given client.  This eliminates orphan requests if client abruptly disconnects from the DTP service.
         /// Reads every persisted custom request and keeps those owned by the given client. Each one
         /// is removed first from the data manager and then from the in-memory map under the lock
-        /// for its key. When the client has no requests, nothing is removed and the method still
-        /// logs completion.
+        /// for its key. The client's requests held only in memory are then cancelled one by one.
+        /// A datatype left without requests returns to Ready.
         /// </summary>
+        /// <exception cref="AggregateException"></exception>
         public async Task CancelAllClientRequestsAsync(ClientAppId clientAppId, CancellationToken ct)
         {
+            await _notificationSupport.WaitForStartAsync(ct);
+
             var requests = await _analyticsDm.GetCustomAlertRequestsAsync(ct);
             
             var activeRequest = requests.Where(r => r.ClientAppId == clientAppId);
@@ -165,6 +173,35 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     _customAlertRequests[subscriptionKey].RemoveAll(r=>r.RequestId == request.RequestId);
                     _log.Trace($"Successfully removed request {request.RequestId} from the scheduler");
                 }
+
+                // No subscribers.
+                if (!_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == subscriptionKey.DatatypeId && kvp.Value.Any())) {
+                    await SetDatatypeStateInternalAsync(subscriptionKey.DatatypeId, DatatypeState.Ready, UserRole.Consumer, ct);
+                }
+            }
+
+            // ClientAppId cannot have multiple requests with the same ItemId. I.e., each request with the same datatype/ClentAppId combination MUST have different ItemId
+            // Thus, we do not need to consider ItemId.
+            try {
+                var aggregator = new ExceptionAggregator();
+                var heldRequests = new List<CustomAlertRequest>();
+
+                foreach (var sk in _customAlertRequests.Keys.ToList()) {
+                    using (await _customAlertRequestsAccess.AcquireAsync(sk, ct)) {
+                        heldRequests.AddRange(_customAlertRequests[sk].Where(r => r.ClientAppId == clientAppId));
+                    }
+                }
+
+                foreach (var request in heldRequests) {
+                    await aggregator.ExecuteAsync(async () => await CancelCustomAlertRequestAsync(request.ClientAppId, request.DatatypeId, request.ItemId, ct));
+                }
+
+                aggregator.ThrowIfExceptionsPresent("Failures occurred while removing all client requests");
+
+            } catch (Exception e) when (e is not AggregateException) {
+                var eMsg = "Failed to cancel requests by client";
+                _log.Error(eMsg).Debug(e, $"{eMsg} {clientAppId}");
+                throw new AggregateException(eMsg, e);
             }
 
             _log.Trace($"Successfully Cancelled the existing requests");
@@ -256,7 +293,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 customRequests = await AddClientRequestsAsync(customAlerts, ct);
 
                 // Get the earliest expiry.
-                minRequestExpirationTicks = customAlerts.Min(c => c.DateExpiry).Ticks;
+                minRequestExpirationTicks = customAlerts.Min(c => c.Expires).Ticks;
             }
            
             // Dictionary

@@ -81,42 +81,6 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
 
         /// <summary>
-        /// Cancel all client requests from the given client.  This eliminates orphan requests if client abruptly disconnects from the DTP service.
-        /// </summary>
-        /// <param name="clientAppId"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        /// <exception cref="AggregateException"></exception>
-        public async Task CancelAllClientRequestsAsync(ClientAppId clientAppId, CancellationToken ct) {
-            // ClientAppId cannot have multiple requests with the same ItemId. I.e., each request with the same datatype/ClentAppId combination MUST have different ItemId
-            // Thus, we do not need to consider ItemId.
-            await _notificationSupport.WaitForStartAsync(ct);
-
-            try {
-                var aggregator = new ExceptionAggregator();
-                var requests = new List<CustomAlertRequest>();
-
-                foreach (var sk in _customAlertRequests.Keys.ToList()) {
-                    using (await _customAlertRequestsAccess.AcquireAsync(sk, ct)) {
-                        requests.AddRange(_customAlertRequests[sk].Where(r => r.ClientAppId == clientAppId));
-                    }
-                }
-
-                foreach (var request in requests) {
-                    await aggregator.ExecuteAsync(async () => await CancelCustomAlertRequestAsync(request.ClientAppId, request.DatatypeId, request.ItemId, ct));
-                }
-
-                aggregator.ThrowIfExceptionsPresent("Failures occurred while removing all client requests");
-
-            } catch (Exception e) when (e is not AggregateException) {
-                var eMsg = "Failed to cancel requests by client";
-                _log.Error(eMsg).Debug(e, $"{eMsg} {clientAppId}");
-                throw new AggregateException(eMsg, e);
-            }
-        }
-
-
-        /// <summary>
         /// Cancel a previously submitted request for a specific datatype and itemId by the given client app.
         /// </summary>
         /// <param name="clientAppId"></param>

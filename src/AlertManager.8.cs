@@ -61,7 +61,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     }
 
     // A record to represent a unique subscription key with optional specifications
-    private record SubscriptionKey
+    private partial record SubscriptionKey
     {
         public SubscriptionKey(DatatypeId datatypeId, ItemId itemId)
         {

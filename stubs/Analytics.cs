@@ -98,6 +98,21 @@ public interface IAlerter
     Dictionary<ClientAppId, IEnumerable<(IAlertParameters parameters, IAlertDatatypeItem item)>> RunAlert(
         DatatypeId datatypeId, ItemId itemId, Dictionary<ClientAppId, IAlertParameters> parameters,
         Dictionary<Type, IEnumerable<IDatatypeItem>> dependencies, CancellationToken ct);
+
+    string Name => GetType().Name;
+
+    DatatypeId PluginId => new(GetType().GUID);
+
+    Version Version => GetType().Assembly.GetName().Version ?? new(1, 0);
+
+    /// <summary>What the alerter's alerts look like, their targets among them.</summary>
+    Output.Alert Alert => new() { AlertMetadata = new() { AlertDatatypeId = PluginId } };
+
+    /// <summary>Runs the alerter once; the alerts it raises. One that raises none by itself returns none.</summary>
+    Task<IEnumerable<Output.AlertTriggered>> RunAsync(CancellationToken ct) => Task.FromResult<IEnumerable<Output.AlertTriggered>>([]);
+
+    /// <summary>Resets the active state of one of its alert datatypes; one without an active state has nothing to reset.</summary>
+    Task ResetActiveStateAsync(DatatypeId alertDatatypeId, CancellationToken ct) => Task.CompletedTask;
 }
 
 public class DatatypeStateChangedEventArgs(DatatypeId datatypeId, DatatypeState previousState, DatatypeState currentState) : EventArgs
@@ -122,6 +137,10 @@ public enum ProfileState
 {
     Active = 1,
     Inactive,
+    /// <summary>A client asked for a change that is not made yet.</summary>
+    ChangeRequested,
+    Adding,
+    Setting,
 }
 
 /// <summary>A configuration profile: a named set of datatypes to watch.</summary>

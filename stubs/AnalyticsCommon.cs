@@ -18,7 +18,7 @@ namespace Torritix.TechHub.Analytics.Common;
 /// The base of an analytics manager plugin. Once started it takes the alerter plugins registered with the agent and
 /// their datatype metadata, then calls <see cref="OnBaseInitialized"/>. The data managers are the agent's.
 /// </summary>
-public abstract class BaseAnalyticsManager<TPlugin, TMetadata>
+public abstract partial class BaseAnalyticsManager<TPlugin, TMetadata>
     where TPlugin : class, IAlerter
     where TMetadata : class, IAlertDatatypeMetadata
 {
@@ -38,7 +38,7 @@ public abstract class BaseAnalyticsManager<TPlugin, TMetadata>
         _log = new DtpLog(logId);
     }
 
-    protected IAnalyticsDataManager? _analyticsDm => _agent.GetPlugin<IAnalyticsDataManager>();
+    protected IAnalyticsDataManager? _analyticsDm => _dataManager ?? _agent.GetPlugin<IAnalyticsDataManager>();
 
     protected IInstrumentationDataManager? _instrumentationDm => _agent.GetPlugin<IInstrumentationDataManager>();
 
@@ -64,15 +64,20 @@ public abstract class BaseAnalyticsManager<TPlugin, TMetadata>
 
     protected void OnStart() => _started.TrySetResult();
 
-    protected void OnStop() => _tokenSource.Cancel();
+    protected void OnStop()
+    {
+        _tokenSource.Cancel();
+        UninitializeAsync(CancellationToken.None).GetAwaiter().GetResult();
+    }
 
-    /// <summary>Waits for the start, takes the alerters and their metadata, then reports the base initialized.</summary>
+    /// <summary>Waits for the start, initializes (the base part takes the alerters and their metadata), then reports the base initialized.</summary>
     protected async Task ExecuteBaseInitializationAsync()
     {
         await _started.Task;
         try
         {
-            LoadPlugins();
+            OnDependenciesReady = InitializeAsync;
+            await OnDependenciesReady(_tokenSource.Token);
             OnBaseInitialized(InitializationState.Initialized);
         }
         catch (Exception e)

@@ -16,7 +16,7 @@ namespace Torritix.TechHub.Analytics.DataManager.Interfaces
         Analysis,
     }
 
-    public interface IAnalyticsDataManager
+    public partial interface IAnalyticsDataManager
     {
         Task<DatatypeState> LoadDatatypeStateAsync(DatatypeId datatypeId, CancellationToken ct);
 
@@ -112,7 +112,7 @@ namespace Torritix.TechHub.Analytics.DataManager
     /// <summary>An alert as the data manager keeps it.</summary>
     public record StoredAlert(DatatypeId DatatypeId, IAlertDatatypeItem Item, List<ClientAppId> ClientAppIds, string ParametersJson);
 
-    public class AnalyticsDataManager : IAnalyticsDataManager
+    public partial class AnalyticsDataManager : IAnalyticsDataManager
     {
         private readonly object _sync = new();
         private readonly Dictionary<DatatypeId, DatatypeState> _states = new();
@@ -270,7 +270,7 @@ namespace Torritix.TechHub.Analytics.DataManager
 
         private static CustomAlertRequestData Copy(CustomAlertRequestData r, string parametersJson, DatatypeState state)
         {
-            var copy = CustomAlertRequestData.Create(r.ClientAppId, r.DatatypeId, r.ItemId, null, r.RequestId, r.Received, r.Duration);
+            var copy = CustomAlertRequestData.Create(r.ClientAppId, r.DatatypeId, r.ItemId, r.Parameters, r.RequestId, r.Received, r.Duration);
             copy.ParametersString = parametersJson;
             copy.DatatypeState = state;
             return copy;

@@ -50,10 +50,10 @@ namespace Torritix.TechHub.Common.PluginInterfaces.Instrumentation
     }
 
     /// <summary>How many distinct collections fed an alert, and their summed intervals.</summary>
-    public record CollectionInfo(int Count, TimeSpan Duration);
+    public partial record CollectionInfo(int Count, TimeSpan Duration);
 
     /// <summary>The dates of the distinct analyses that fed an alert.</summary>
-    public record AnalysisInfo(IEnumerable<DateOnly> Dates);
+    public partial record AnalysisInfo(IEnumerable<DateOnly> Dates);
 
     /// <summary>A collected numeric sample; subclasses name their datatype through <see cref="Metadata"/>.</summary>
     public abstract class MeasurementItem : DatatypeItem, ICollectionDatatypeItem, IMetadataProvider<IDatatypeMetadata>
@@ -125,6 +125,10 @@ namespace Torritix.TechHub.Common.PluginInterfaces.Analytics
         public long Id { get; init; }
 
         public IDatatypeItem ToSampleData() => Data;
+
+        public Exception? Error { get; init; }
+
+        public DateTimeOffset SampleTime { get; init; }
     }
 
     /// <summary>An item with the client apps it belongs to.</summary>

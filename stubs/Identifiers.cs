@@ -12,6 +12,12 @@ public abstract record GuidIdentifier<T>(Guid Value) where T : GuidIdentifier<T>
 public record DatatypeId(Guid Value) : GuidIdentifier<DatatypeId>(Value)
 {
     public override string ToString() => base.ToString();
+
+    public static DatatypeId Empty { get; } = new(Guid.Empty);
+
+    public static implicit operator Guid(DatatypeId id) => id.Value;
+
+    public static implicit operator DatatypeId(Guid id) => new(id);
 }
 
 public record ClientAppId(Guid Value) : GuidIdentifier<ClientAppId>(Value)
@@ -24,6 +30,9 @@ public record ClientAppId(Guid Value) : GuidIdentifier<ClientAppId>(Value)
 public record CustomAlertRequestId(Guid Value) : GuidIdentifier<CustomAlertRequestId>(Value)
 {
     public override string ToString() => base.ToString();
+
+    /// <summary>The id in full, braces included.</summary>
+    public string FullId => Value.ToString("B");
 }
 
 public record AlertId(Guid Value) : GuidIdentifier<AlertId>(Value)

@@ -12,6 +12,10 @@ namespace Torritix.TechHub.Sdk.Metadata
         None = 0,
         Historical = 1,
         DotNetEvent = 2,
+        /// <summary>Events the alerter subscribes to.</summary>
+        Subscription = 4,
+        /// <summary>The data of a techbase, when it changed upstream.</summary>
+        TechBase = 8,
     }
 
     public interface IDatatypeMetadata
@@ -38,6 +42,9 @@ namespace Torritix.TechHub.Sdk.Metadata
         public required Type DatatypeType { get; init; }
 
         public RetrievalOptions RetrievalOptions { get; init; }
+
+        /// <summary>The datatype depended on by id; <see cref="DatatypeId.Empty"/> when the rule names none.</summary>
+        public DatatypeId DatatypeId { get; init; } = DatatypeId.Empty;
     }
 
     public class DependencyRule : DependencyRulesBase;
@@ -56,6 +63,12 @@ namespace Torritix.TechHub.Metadata.Interfaces
         PublisherManaged,
         /// <summary>Set on alert items that a run produced.</summary>
         Production,
+        /// <summary>TechHub alerts the device raises by itself.</summary>
+        AutoGen,
+        /// <summary>TechHub alerts for support.</summary>
+        Support,
+        /// <summary>TechHub alerts on a techbase's data.</summary>
+        TechBase,
     }
 
     public interface IAlertDatatypeMetadata : IDatatypeMetadata
@@ -73,6 +86,12 @@ namespace Torritix.TechHub.Metadata.Interfaces
         Guid PluginId { get; }
 
         string PluginVersion { get; }
+
+        /// <summary>The datatype whose alerts this metadata raises.</summary>
+        DatatypeId AlertDatatypeId => DatatypeId;
+
+        /// <summary>The techbase (or other datatype) the alerts depend on; <see cref="DatatypeId.Empty"/> for none.</summary>
+        DatatypeId DependentDatatypeId => DatatypeId.Empty;
     }
 
     public class AlertDatatypeMetadata : IAlertDatatypeMetadata
@@ -98,5 +117,7 @@ namespace Torritix.TechHub.Metadata.Interfaces
         public Guid PluginId { get; init; }
 
         public string PluginVersion { get; init; } = "1.0";
+
+        public DatatypeId DependentDatatypeId { get; init; } = DatatypeId.Empty;
     }
 }

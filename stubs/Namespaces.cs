@@ -83,11 +83,6 @@ namespace Torritix.TechHub.Analytics.Common.Database.Persistence.Types
     internal static class NamespaceMarker;
 }
 
-namespace Torritix.TechHub.Analytics.Common.Exceptions
-{
-    internal static class NamespaceMarker;
-}
-
 namespace Torritix.TechHub.Analytics.Common.Helpers
 {
     internal static class NamespaceMarker;
@@ -203,11 +198,6 @@ namespace Torritix.TechHub.Sdk.Common.Exceptions
     internal static class NamespaceMarker;
 }
 
-namespace Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler
-{
-    internal static class NamespaceMarker;
-}
-
 namespace Torritix.TechHub.Sdk.Common.Processors.Commands
 {
     internal static class NamespaceMarker;
@@ -259,6 +249,21 @@ namespace Torritix.TechHub.Sdk.Exceptions.MetadataExceptions
 }
 
 namespace Torritix.TechHub.Sdk.Identifiers
+{
+    internal static class NamespaceMarker;
+}
+
+namespace Torritix.TechHub.Exceptions.Interfaces
+{
+    internal static class NamespaceMarker;
+}
+
+namespace Torritix.TechHub.Exceptions.Utilities
+{
+    internal static class NamespaceMarker;
+}
+
+namespace Torritix.TechHub.Common.Exceptions.Utilities
 {
     internal static class NamespaceMarker;
 }

@@ -6,24 +6,82 @@ using Torritix.TechHub.Sdk.Common.Utilities;
 
 namespace Torritix.TechHub.Sdk.Common.Utilities.Concurrency
 {
-    /// <summary>One async lock per key.</summary>
+    /// <summary>One async lock per key, and one over every key.</summary>
     public class KeyedSemaphore<TKey> where TKey : notnull
     {
-        private readonly ConcurrentDictionary<TKey, SemaphoreSlim> _locks = new();
+        private readonly ConcurrentDictionary<TKey, SemaphoreSlim> _locks;
+        private readonly SemaphoreSlim _all = new(1, 1);
+
+        public KeyedSemaphore() : this(EqualityComparer<TKey>.Default)
+        {
+        }
+
+        protected KeyedSemaphore(IEqualityComparer<TKey> comparer)
+        {
+            _locks = new(comparer);
+        }
 
         public async Task<IDisposable> AcquireAsync(TKey key, CancellationToken ct)
         {
-            var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+            var semaphore = await GetAsync(key, ct);
             await semaphore.WaitAsync(ct);
             return new Disposable(() => semaphore.Release());
+        }
+
+        /// <summary>Takes every key's lock: no key can be taken until it is released.</summary>
+        public async Task<IDisposable> AcquireAsync(CancellationToken ct)
+        {
+            await _all.WaitAsync(ct);
+            var held = new List<SemaphoreSlim>();
+            try
+            {
+                foreach (var semaphore in _locks.Values)
+                {
+                    await semaphore.WaitAsync(ct);
+                    held.Add(semaphore);
+                }
+            }
+            catch
+            {
+                held.ForEach(s => s.Release());
+                _all.Release();
+                throw;
+            }
+
+            return new Disposable(() =>
+            {
+                held.ForEach(s => s.Release());
+                _all.Release();
+            });
         }
 
         /// <summary>Takes the key's lock only when it is free at once.</summary>
         public bool TryAcquire(TKey key, out IDisposable? locked)
         {
+            locked = null;
+            if (!_all.Wait(0))
+            {
+                return false;
+            }
+
             var semaphore = _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+            _all.Release();
             locked = semaphore.Wait(0) ? new Disposable(() => semaphore.Release()) : null;
             return locked is not null;
+        }
+
+        /// <summary>The key's semaphore, made while no one holds every key.</summary>
+        private async Task<SemaphoreSlim> GetAsync(TKey key, CancellationToken ct)
+        {
+            await _all.WaitAsync(ct);
+            try
+            {
+                return _locks.GetOrAdd(key, _ => new SemaphoreSlim(1, 1));
+            }
+            finally
+            {
+                _all.Release();
+            }
         }
     }
 
