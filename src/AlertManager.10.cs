@@ -978,6 +978,8 @@ namespace Torritix.TechHub.Analytics.AlertManager
         public async Task<AlertTriggered[]> EvaluateTechBasesAsync(CancellationToken ct)
         {
             _log.Trace();
+            // Emptied so results from a previous evaluation are not returned again.
+            _results.Clear();
           
             IEnumerable<IAlertDatatypeMetadata> metadatas = await GetAllDatatypeMetadataAsync(ct);
             // Nothing runs yet: the iterator body, including its data manager calls and refresh

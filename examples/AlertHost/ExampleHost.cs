@@ -8,6 +8,11 @@ using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Metadata;
+using Torritix.Client.Framework.Common.Utilities;
+using Torritix.TechHub.Platform.Common.Utilities.Services.ClientEssentials.OperatingSystemInfo;
+using Torritix.TechHub.Sdk.Common.Platform;
+using Torritix.TechHub.Sdk.Common.Serialization;
+using Torritix.TechHub.Sdk.Common.Utilities.PluginManagement;
 
 namespace AlertHost;
 
@@ -116,6 +121,19 @@ public sealed class ExampleHost
     public Torritix.TechHub.Analytics.AlertManager.AlertManager Start()
     {
         var plugin = Create();
+        plugin.OnStartPlugin();
+        return plugin;
+    }
+
+    /// <summary>
+    /// Builds the plugin as a TechHub host does, with the services it hands the plugin (a device that lacks the
+    /// hardware of the given datatypes), and starts it.
+    /// </summary>
+    public Torritix.TechHub.Analytics.AlertManager.AlertManager StartWithServices(params DatatypeId[] lackingHardware)
+    {
+        var plugin = new Torritix.TechHub.Analytics.AlertManager.AlertManager(new SerializationFactory(), DataManager, new PluginHandlerFactory(Agent),
+            new AgentInfo("Example agent", new Version(1, 0)), new HardwarePlatform(lackingHardware),
+            new OperatingSystemInfo(new OsVersion(WindowsOsType.WindowsWkstn, 10, 19045)));
         plugin.OnStartPlugin();
         return plugin;
     }
