@@ -126,8 +126,10 @@ namespace Torritix.TechHub.Analytics.AlertManager
         /// Cancel all client requests from the given client.  This eliminates orphan requests if client abruptly disconnects from the DTP service.
         /// Reads every persisted custom request and keeps those owned by the given client. Each one
         /// is removed first from the data manager and then from the in-memory map under the lock
-        /// for its key. The client's requests held only in memory are then cancelled one by one.
-        /// A datatype left without requests returns to Ready.
+        /// for its key. When the client has no requests, nothing is removed and the method still
+        /// logs completion.
+        /// The client's requests held only in memory are then cancelled one by one. A datatype left
+        /// without requests returns to Ready.
         /// </summary>
         /// <exception cref="AggregateException"></exception>
         public async Task CancelAllClientRequestsAsync(ClientAppId clientAppId, CancellationToken ct)

@@ -161,6 +161,27 @@ public class TechHubEvaluationTests
     }
 
     [Fact]
+    public async Task CancellingAllOfAClientsRequestsRemovesStoredAndHeldOnesAndReadiesTheDatatype()
+    {
+        var host = new ExampleHost();
+        var disk = ExampleHost.DiskUsageAlert.DatatypeId;
+        var plugin = host.Start();
+        var limits = new ThresholdParameters(0, 50);
+        await plugin.RegisterCustomAlertRequestAsync(new CustomAlertRequestData(ExampleHost.ClientApp, disk, new ItemId("C:"), limits, TimeSpan.Zero), default);
+        await plugin.SubmitCustomAlertRequestAsync(new CustomAlertRequestData(ExampleHost.ClientApp, disk, new ItemId("D:"), limits, TimeSpan.Zero), default);
+        Assert.Equal(DatatypeState.Requested, await plugin.GetDatatypeStateAsync(disk, default));
+
+        await plugin.CancelAllClientRequestsAsync(ExampleHost.ClientApp, default);
+
+        Assert.Empty(host.DataManager.CustomAlertRequests);
+        Assert.Equal(DatatypeState.Ready, await plugin.GetDatatypeStateAsync(disk, default));
+        // the held request is gone too: the client may submit it again
+        await plugin.SubmitCustomAlertRequestAsync(new CustomAlertRequestData(ExampleHost.ClientApp, disk, new ItemId("D:"), limits, TimeSpan.Zero), default);
+
+        plugin.OnStopPlugin();
+    }
+
+    [Fact]
     public async Task InitializationLoadsTheStoredRequestsOfKnownDatatypes()
     {
         var host = new ExampleHost();
