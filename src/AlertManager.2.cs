@@ -65,7 +65,8 @@ namespace Torritix.TechHub.Analytics.AlertManager {
             using (await _customAlertRequestsAccess.AcquireAsync(sk, ct)) {
                 if (_customAlertRequests.TryGetValue(sk, out var requests)) {
                     // ClientAppId can have only one request for null ItemId
-                    var existingRequest = requests.FirstOrDefault(x => x.ClientAppId == request.ClientAppId);
+                    // the same request, loaded by InitializeAsync without an expiry watch, is replaced below
+                    var existingRequest = requests.FirstOrDefault(x => x.ClientAppId == request.ClientAppId && x.RequestId != request.RequestId);
                     if (existingRequest != null) {
                         throw new DuplicateRequestException($"Client {request.ClientAppId} already has custom parameters for {metadata.Name}");
                     }
@@ -73,46 +74,11 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
                 // Allows up to 1 request per client per datatype if ItemId is null
                 _customAlertRequests.TryAdd(sk, []);
+                _customAlertRequests[sk].RemoveAll(r => r.RequestId == request.RequestId);
                 _customAlertRequests[sk].Add(request);
             }
 
             return request;
-        }
-
-
-        /// <summary>
-        /// Cancel all client requests from the given client.  This eliminates orphan requests if client abruptly disconnects from the DTP service.
-        /// </summary>
-        /// <param name="clientAppId"></param>
-        /// <param name="ct"></param>
-        /// <returns></returns>
-        /// <exception cref="AggregateException"></exception>
-        public async Task CancelAllClientRequestsAsync(ClientAppId clientAppId, CancellationToken ct) {
-            // ClientAppId cannot have multiple requests with the same ItemId. I.e., each request with the same datatype/ClentAppId combination MUST have different ItemId
-            // Thus, we do not need to consider ItemId.
-            await _notificationSupport.WaitForStartAsync(ct);
-
-            try {
-                var aggregator = new ExceptionAggregator();
-                var requests = new List<CustomAlertRequest>();
-
-                foreach (var sk in _customAlertRequests.Keys.ToList()) {
-                    using (await _customAlertRequestsAccess.AcquireAsync(sk, ct)) {
-                        requests.AddRange(_customAlertRequests[sk].Where(r => r.ClientAppId == clientAppId));
-                    }
-                }
-
-                foreach (var request in requests) {
-                    await aggregator.ExecuteAsync(async () => await CancelCustomAlertRequestAsync(request.ClientAppId, request.DatatypeId, request.ItemId, ct));
-                }
-
-                aggregator.ThrowIfExceptionsPresent("Failures occurred while removing all client requests");
-
-            } catch (Exception e) when (e is not AggregateException) {
-                var eMsg = "Failed to cancel requests by client";
-                _log.Error(eMsg).Debug(e, $"{eMsg} {clientAppId}");
-                throw new AggregateException(eMsg, e);
-            }
         }
 
 

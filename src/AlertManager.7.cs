@@ -54,6 +54,16 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 if (await _analyticsDm.RemoveCustomAlertRequestsAsync(missingConv, ct))
                 {
                     foreach (var mc in missing) requestsToRemove.Remove(mc);
+
+                    // InitializeAsync may hold them in memory already
+                    foreach (var mc in missing)
+                    {
+                        var sk = new SubscriptionKey(mc.DatatypeId, mc.ItemId);
+                        using (await _customAlertRequestsAccess.AcquireAsync(sk, ct))
+                        {
+                            _customAlertRequests.GetValueOrDefault(sk)?.RemoveAll(r => r.RequestId == mc.RequestId);
+                        }
+                    }
                 }
                 else
                 {

@@ -48,12 +48,6 @@ namespace Torritix.TechHub.Common.PluginInterfaces.Instrumentation
         public static void UpdateScore(this IDatatypeItem item, double score) => ((ISyntheticDatatypeItem)item).Score = score;
     }
 
-    /// <summary>Items handed on together as the input of an emitter or analysis.</summary>
-    public class SampleData(IEnumerable<IDatatypeItem> items)
-    {
-        public IReadOnlyList<IDatatypeItem> Items { get; } = items.ToList();
-    }
-
     /// <summary>An instrumentation item; subclasses name their datatype through <see cref="Metadata"/>.</summary>
     public abstract class InstrumentationItem : DatatypeItem, IInstrumentationItem, IMetadataProvider<IDatatypeMetadata>
     {

@@ -43,6 +43,8 @@ public class StartTests
         Assert.Equal(ExampleHost.Metadata.ToDictionary(m => m.DatatypeId, m => m.DefaultState), dm.DatatypeStates);
         Assert.Equal(DatatypeState.Enabled, await plugin.GetDatatypeStateAsync(cpu, default));
         Assert.Equal(DatatypeState.Ready, await plugin.GetDatatypeStateAsync(ExampleHost.MemoryAlert.DatatypeId, default));
+        // the expired request is not held either, so the client may make it again
+        await plugin.SubmitCustomAlertRequestAsync(new CustomAlertRequestData(ExampleHost.ClientApp, cpu, new ItemId("cpu1"), limits, TimeSpan.FromHours(1)), default);
         // the restored request is held again: cancelling it removes it from the store
         await plugin.CancelCustomAlertRequestAsync(ExampleHost.ClientApp, cpu, new ItemId("cpu0"), default);
         Assert.Empty(dm.CustomAlertRequests);
