@@ -1137,7 +1137,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             var locations = alerts.Where(a => a.@Alert is not null).Select(a => a.@Alert.AlertMetadata.AlertLocation);
             List<AlertLocation> locationList = new List<AlertLocation>();
 
-            foreach(AlertLocation location in locations)
+            foreach(AlertLocation location in locations.OfType<AlertLocation>())
             {
                 // Contains uses the type's equality, so equal locations from different alerts are
                 // stored once. Each check scans the list built so far.

@@ -145,7 +145,8 @@ namespace Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler
     {
         ClientRequestHandlerId Id { get; }
 
-        Task SendEventAsync(IEnumerable<AlertTriggered> alerts, Version? version, CancellationToken ct);
+        /// <summary>Passes the alerts, raised by the <paramref name="senders"/>, on to the registered clients.</summary>
+        Task SendEventAsync(IEnumerable<AlertTriggered> alerts, IEnumerable<IAlerter> senders, Version? version, CancellationToken ct);
     }
 }
 
@@ -449,10 +450,13 @@ namespace Torritix.TechHub.Sdk.Common.Serialization
         bool TryDeserialize<T>(string text, out T? value, out Exception? error);
     }
 
-    /// <summary>Serializes to JSON, keeping each object's type name so rules read back as what they were.</summary>
+    /// <summary>
+    /// Serializes to JSON, keeping each object's type name so rules read back as what they were; a member read back
+    /// replaces its default value (an id defaulting to Empty) instead of filling it in.
+    /// </summary>
     public class SerializationFactory : ISerializationFactory<JsonSerializationFormat>
     {
-        private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto };
+        private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto, ObjectCreationHandling = ObjectCreationHandling.Replace };
 
         public string Serialize(object value) => JsonConvert.SerializeObject(value, Settings);
 

@@ -81,13 +81,15 @@ public abstract partial class BaseAnalyticsManager<TPlugin, TMetadata>
     protected virtual IAsyncEnumerable<TPlugin> GetPluginsForResults(IEnumerable<AlertTriggered> results, CancellationToken ct)
         => _pluginManager.GetPluginsAsync(results.Where(r => r.Alert is not null).Select(r => new PluginFilter(r.Alert!.AlertMetadata.AlertDatatypeId)), ct);
 
-    /// <summary>Sends the results that may be sent to the client request handler.</summary>
+    /// <summary>Sends the results that may be sent, with the plugins that raised them, to the client request handler.</summary>
     protected async Task NotifyRegisteredClientsAsync(IEnumerable<AlertTriggered> results, ClientRequestHandlerId handlerId, Version? version, CancellationToken ct)
     {
         var allowed = FilterAllowableResultsForSending(results).ToList();
+        var senders = new List<TPlugin>();
         await foreach (var plugin in GetPluginsForResults(allowed, ct))
         {
             _log.Trace($"Sending the alerts of {plugin.Name}");
+            senders.Add(plugin);
         }
 
         if (!_pluginManager.GetRegisteredClientRequestHandlers().TryGetValue(handlerId, out var handler))
@@ -95,7 +97,7 @@ public abstract partial class BaseAnalyticsManager<TPlugin, TMetadata>
             throw new KeyNotFoundException($"No client request handler {handlerId}");
         }
 
-        await handler.SendEventAsync(allowed, version, ct);
+        await handler.SendEventAsync(allowed, senders, version, ct);
     }
 
     protected Task<IEnumerable<TMetadata>> GetAllDatatypeMetadataAsync(CancellationToken ct)

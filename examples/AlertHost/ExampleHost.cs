@@ -8,6 +8,7 @@ using Torritix.TechHub.DataManager.Interfaces;
 using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces.ClientRequestHandler;
 using Torritix.TechHub.Sdk.Metadata;
 using Torritix.Client.Framework.Common.Utilities;
 using Torritix.TechHub.Platform.Common.Utilities.Services.ClientEssentials.OperatingSystemInfo;
@@ -99,7 +100,7 @@ public sealed class ExampleHost
     {
         DataManager = dataManager ?? new AnalyticsDataManager();
         foreach (var plugin in new object[] { DataManager, Instrumentation, new AnalysisManagerStandIn(), Streaming, Alerter,
-                                              Collections, Synthetics, new AnalysisExecutionManager(), AlertConfiguration, Configuration, Submissions })
+                                              Collections, Synthetics, new AnalysisExecutionManager(), AlertConfiguration, Configuration, Submissions, Notifications })
         {
             Agent.Register(plugin);
         }
@@ -125,6 +126,9 @@ public sealed class ExampleHost
 
     /// <summary>Where the alerts of the instrumentation analyses and custom alerts are submitted.</summary>
     public AnalyticsSubmissionTarget Submissions { get; } = new();
+
+    /// <summary>The client request handler the alert events are sent to.</summary>
+    public ClientRequestHandlerStandIn Notifications { get; } = new(new ClientRequestHandlerId(Guid.Parse("{8e2b6d1f-4c7a-4f39-b05e-1d9a3c7e5f42}")));
 
     public ThresholdAlerter Alerter { get; } = new(CpuTemperatureAlert, DiskUsageAlert, MemoryAlert, ServiceCrashAlert);
 
