@@ -104,11 +104,17 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
         private async Task<IEnumerable<IAlertDatatypeItem>> GetCachedAlertRequestResultInternalAsync(ClientAppId clientAppId, DatatypeId datatypeId, ItemId itemId, DateTimeOffset fromTime, DateTimeOffset toTime, IAlertParameters parameters, CancellationToken ct)
         {
+            CacheKey key = new(clientAppId, datatypeId, fromTime, toTime, parameters);
+            IEnumerable<IAlertDatatypeItem> cached = await CheckCacheOrDataManagerAsync(clientAppId, datatypeId, itemId, key, ct);
+            if (cached.Any())
+            {
+                return cached;
+            }
+
             IEnumerable<IAlertDatatypeItem> items = await RunComputedAlertInternalAsync(clientAppId, GetMetadata(datatypeId), itemId, fromTime, toTime, parameters, ct);
 
             if (itemId.IsAll && items.Any())
             {
-                CacheKey key = new(clientAppId, datatypeId, fromTime, toTime, parameters);
                 _datatypeCache.Update(key, [.. items]);
             }
 

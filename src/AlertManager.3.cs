@@ -142,7 +142,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             {
                 var values = await cachePerformance.MeasureExecutionAsync(async () =>
                 {
-                    return await _datatypeCache.GetOrDefaultAsync(cacheKey, ct);
+                    return await CheckCacheOrDataManagerAsync(clientAppId, datatypeId, itemId, cacheKey, ct);
                 });
 
                 if(values.Any())

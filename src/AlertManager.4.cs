@@ -121,6 +121,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
             var observers = subscribedObservers?
                 .Where(kvp => kvp.Value.Params.Equals(parameters))
                 .Select(kvp => kvp.Key)
+                .Distinct()
                 .ToDictionary(k => k, _ => alertSet);
 
             // notify any observers

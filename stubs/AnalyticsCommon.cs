@@ -240,15 +240,6 @@ public class DatatypeCache<TItem, TKey>(IDtpLog log) where TItem : IDatatypeItem
                 : null;
         }
     }
-
-    /// <summary>The key's items, or none.</summary>
-    public Task<IEnumerable<TItem>> GetOrDefaultAsync(TKey key, CancellationToken ct)
-    {
-        lock (_entries)
-        {
-            return Task.FromResult<IEnumerable<TItem>>(_entries.TryGetValue(key, out var entry) ? entry.Items.ToList() : []);
-        }
-    }
 }
 
 /// <summary>

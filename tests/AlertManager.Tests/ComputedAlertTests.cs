@@ -85,6 +85,8 @@ public class ComputedAlertTests
         Assert.Equal(2, host.DataManager.Alerts.Count);
         Assert.Equal(first[0], first[1]);
         Assert.All(first[0], i => Assert.Equal(new DateTimeOffset(date.ToDateTime(TimeOnly.MinValue)), i.FromTime));
+        var srv1 = await plugin.RunDefaultDailyAlertAsync(ExampleHost.ClientApp, Memory, new ItemId("srv1"), date, default);
+        Assert.Equal([90.0], srv1.Select(i => ((AlertDatatypeItem)i).Value!.Value));
 
         // answered from the cache, then by a new plugin from the stored alerts
         Assert.Equal(first[0], await plugin.GetDailyAlertResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, date, default));
@@ -99,13 +101,19 @@ public class ComputedAlertTests
     }
 
     [Fact]
-    public async Task CachedWindowAlertsRunWithTheGivenOrDefaultParameters()
+    public async Task CachedWindowAlertsRunOnceWithTheGivenOrDefaultParameters()
     {
         var host = new ExampleHost();
         var plugin = await StartAsync(host, From.AddMinutes(30));
 
-        Assert.Equal(2, (await plugin.GetCachedComputedAlertResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, From, To, default)).Count());
+        var first = (await plugin.GetCachedComputedAlertResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, From, To, default)).ToList();
+        Assert.Equal(2, first.Count);
         Assert.Single(await plugin.GetCachedAlertRequestResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, From, To, new ThresholdParameters(0, 92), default));
+
+        // a later sample in the window is not seen: the window's alerts come from the cache, by item
+        host.Instrumentation.AddSamples(MemoryUsage.Id, [new MemoryUsage { ItemId = new("srv3"), Timestamp = From.AddMinutes(40), Value = 99 }]);
+        Assert.Equal(first, await plugin.GetCachedComputedAlertResultAsync(ExampleHost.ClientApp, Memory, ItemId.All, From, To, default));
+        Assert.Equal([first[1]], await plugin.GetCachedComputedAlertResultAsync(ExampleHost.ClientApp, Memory, first[1].ItemId, From, To, default));
         Assert.Equal(3, host.DataManager.Alerts.Count);
     }
 }

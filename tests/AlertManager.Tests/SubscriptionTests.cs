@@ -52,6 +52,19 @@ public class SubscriptionTests
     }
 
     [Fact]
+    public async Task AClientWatchingTwoItemsHearsEachOfThem()
+    {
+        var host = new ExampleHost();
+        var plugin = await StartAsync(host);
+        var (srv1, srv2) = (new Observer(), new Observer());
+        await plugin.SubscribeForDefaultAlertsAsync(ExampleHost.ClientApp, Memory, new ItemId("srv1"), srv1, default);
+        await plugin.SubscribeForDefaultAlertsAsync(ExampleHost.ClientApp, Memory, new ItemId("srv2"), srv2, default);
+
+        Assert.Equal(2, (await plugin.RunDefaultAlertAsync(OtherApp, Memory, ItemId.All, From, To, default)).Count());
+        Assert.Equal((1, 1, 2), (srv1.Received.Count, srv2.Received.Count, host.DataManager.Alerts.Count));
+    }
+
+    [Fact]
     public async Task SubscriptionsThatCannotBeMadeAreRefused()
     {
         var host = new ExampleHost();
