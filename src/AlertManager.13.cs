@@ -24,11 +24,11 @@ namespace Torritix.TechHub.Analytics.AlertManager;
 public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
 {
   /// <summary>
-  /// Called to run callbacks for real-time alerts. RunRealTimeAlertAsync calls it for each enabled datatype, and will
-  /// only be called after new data is added to the database.
+  /// Called to run callbacks for real-time alerts. RunRealTimeAlertAsync calls it for each enabled or requested
+  /// datatype, and will only be called after new data is added to the database.
   /// </summary>
   /// <param name="metadata">The metadata for the data type. It should be one that has real-time alert
-  /// callbacks.</param>
+  /// callbacks: only a datatype that depends on the streamed datatype runs on its data.</param>
   /// <param name="ct">Used to cancel the task.</param>
   private async Task HandleAlert(IAlertDatatypeMetadata metadata, DatatypeId datatypeId, IEnumerable<ICollectionDatatypeItem> data, Performance performance, Performance dependenciesPerformance, CancellationToken ct)
   {
@@ -36,6 +36,10 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
                                                                              GetMetadataAnalyticDataAsync(metadata, ct));
 
     var start = dependencies.Keys.FirstOrDefault(k => k.Item2 == datatypeId);
+    if (!dependencies.ContainsKey(start))
+    {
+      return;
+    }
 
     var startDependencies =
       (await _instrumentationDm.RetrieveCollectionDataIdsAsync(datatypeId, data, ct)

@@ -73,7 +73,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
             foreach (IAlertDatatypeMetadata metadata in GetDatatypeMetadata())
             {
                 DatatypeState state = GetDatatypeStateInternal(metadata.DatatypeId);
-                if (state != DatatypeState.Enabled)
+                if (state != DatatypeState.Enabled && state != DatatypeState.Requested)
                 {
                     _log.Warning($"Skipping real-time alert for {metadata.Name} as the datatype is currently {state}");
                     continue;

@@ -2,7 +2,9 @@ using AlertHost;
 using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Sdk.Common.Identifiers;
+using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Exceptions;
+using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Xunit;
 using Plugin = Torritix.TechHub.Analytics.AlertManager.AlertManager;
 
@@ -84,10 +86,15 @@ public class SubscriptionTests
     public async Task StreamedDataRunsTheRealTimeAlertsOfEachRequest()
     {
         var host = new ExampleHost();
+        var crash = ExampleHost.ServiceCrashAlert.DatatypeId;
+        host.DataManager.Profiles.Add(new ConfigurationProfile(Guid.NewGuid(), "Servers", ProfileState.Active, [crash]));
         var plugin = await StartAsync(host);
+        Assert.True(await ExampleHost.WaitUntilAsync(async () => await plugin.GetDatatypeStateAsync(crash, default) == DatatypeState.Enabled, TimeSpan.FromSeconds(5)));
         var cpu = ExampleHost.CpuTemperatureAlert.DatatypeId;
         var observer = new Observer();
         await plugin.SubscribeForDefaultAlertsAsync(ExampleHost.ClientApp, cpu, ItemId.All, observer, default);
+        var warnings = new List<string>();
+        DtpLog.Sink = line => { lock (warnings) warnings.Add(line); };
 
         // data addressed to the analytics app itself, and data within every client's limits, are not saved
         host.Streaming.Publish(CpuTemperature.Id, [new ItemAndAppIds<ICollectionDatatypeItem>(new CpuTemperature { Value = 99 }, new ClientAppId("{6f1d2b4e-7c3a-4f0e-9b8d-2a5c1e7f9d30}"))]);
@@ -105,6 +112,24 @@ public class SubscriptionTests
         var item = Assert.Single(observer.Received);
         Assert.Equal((new ItemId("cpu1"), 95.0), (item.ItemId, ((AlertDatatypeItem)item).Value));
         Assert.Equal(2, host.DataManager.AlertSamples[item.AlertId].Count);
+        // the profile-enabled service crash alert does not depend on CPU temperatures and is not run on them
+        DtpLog.Sink = Console.Error.WriteLine;
+        Assert.DoesNotContain(warnings, w => w.Contains("Failed to process alerts"));
+    }
+
+    [Fact]
+    public async Task StreamedDataRunsTheRequestsOfARequestedDatatype()
+    {
+        var host = new ExampleHost();
+        var plugin = await StartAsync(host);
+        var cpu = ExampleHost.CpuTemperatureAlert.DatatypeId;
+        await plugin.SetDatatypeStateAsync(cpu, DatatypeState.Ready, UserRole.Consumer, default);
+        await plugin.RegisterCustomAlertRequestAsync(new(ExampleHost.ClientApp, cpu, ItemId.All, new ThresholdParameters(5, 50), Timeout.InfiniteTimeSpan), default);
+        Assert.Equal(DatatypeState.Requested, await plugin.GetDatatypeStateAsync(cpu, default));
+
+        // 60 lies within the default limits and above the client's
+        host.Streaming.Publish(CpuTemperature.Id, [new ItemAndAppIds<ICollectionDatatypeItem>(new CpuTemperature { Value = 60 })]);
+        Assert.True(await ExampleHost.WaitUntilAsync(() => Task.FromResult(host.DataManager.Alerts.Count == 1), TimeSpan.FromSeconds(5)));
     }
 
     private sealed record OtherParameters(double? LowValue = null, double? HighValue = null) : IAlertParameters;
