@@ -98,7 +98,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     .MaxAwaitAsync(async x => await x.MaxAsync(y => y.Item1.Timestamp)))
                     .UtcDateTime;
 
-                if (alertTimestamp > collectionStartTimestamp && 
+                if (alertTimestamp >= collectionStartTimestamp || 
                     latestCollectionWithMatchingParametersBefore.LowValue < collectionAlert.parameters.LowValue.Value || latestCollectionWithMatchingParametersBefore.HighValue > collectionAlert.parameters.HighValue.Value)
                 {
                     // this are not resolving

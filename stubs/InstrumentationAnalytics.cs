@@ -35,7 +35,7 @@ namespace Torritix.TechHub.Analytics.Common.BaseManager
     /// <summary>How a dependency is retrieved, and how many of its items.</summary>
     public record DatatypeRetrieval(RetrievalOptions Options, int Count);
 
-    /// <summary>Two dependency lists are equal when they hold, in order, items of the same type, datatype and time, retrieved alike.</summary>
+    /// <summary>Two dependency lists are equal when they hold, in order, the same items of the same type, datatype and time, retrieved alike.</summary>
     public class DependencyEqualityComparer<T> : IEqualityComparer<List<T>> where T : AlertDependencySample
     {
         public bool Equals(List<T>? x, List<T>? y)
@@ -45,7 +45,7 @@ namespace Torritix.TechHub.Analytics.Common.BaseManager
             => obj.Aggregate(obj.Count, (hash, d) => HashCode.Combine(hash, d.Source.GetType(), d.Source.DatatypeId, d.Source.Timestamp, d.RetrievalOptions));
 
         private static bool Same(T a, T b)
-            => a.Source.GetType() == b.Source.GetType() && a.Source.DatatypeId == b.Source.DatatypeId && a.Source.Timestamp == b.Source.Timestamp
+            => a.Source.GetType() == b.Source.GetType() && a.Source.DatatypeId == b.Source.DatatypeId && a.Source.Timestamp == b.Source.Timestamp && a.Source.ItemId == b.Source.ItemId
                && a.RetrievalOptions == b.RetrievalOptions && a.DatatypeCount == b.DatatypeCount;
     }
 
@@ -161,9 +161,10 @@ namespace Torritix.TechHub.Analytics.Common.BaseManager
 
         public Task<bool> EarliestLatestAvailable(DatatypeId datatypeId) => Task.FromResult(Of(datatypeId).Count > 0);
 
-        /// <summary>The newest record dated on or before the date; null for none.</summary>
+        /// <summary>The newest record dated on or before the date; for none, a new record of that date.</summary>
         public Task<IDatatypeItem?> DetermineLatest(DatatypeId datatypeId, DateOnly date)
-            => Task.FromResult<IDatatypeItem?>(Lookup(datatypeId, RetrievalScope.Latest).LastOrDefault(r => DateOnly.FromDateTime(r.Timestamp) <= date));
+            => Task.FromResult<IDatatypeItem?>(Lookup(datatypeId, RetrievalScope.Latest).LastOrDefault(r => DateOnly.FromDateTime(r.Timestamp) <= date)
+                                               ?? new SyntheticSpan(new DatatypeMetadata(datatypeId, "latest")) { Timestamp = new(date.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) });
 
         public Task<IDatatypeItem?> Earliest(DatatypeId datatypeId) => Task.FromResult<IDatatypeItem?>(Lookup(datatypeId, RetrievalScope.Earliest).FirstOrDefault());
 

@@ -25,7 +25,7 @@ public class ThresholdAlerter(params IAlertDatatypeMetadata[] metadata) : IAlert
         {
             var limits = (ThresholdParameters)kvp.Value;
             return samples.Where(s => s.Value < limits.LowValue || s.Value > limits.HighValue)
-                          .Select(s => (kvp.Value, (IAlertDatatypeItem)new AlertDatatypeItem { ItemId = s.ItemId, Timestamp = s.Timestamp, Value = s.Value }))
+                          .Select(s => (kvp.Value, (IAlertDatatypeItem)new AlertDatatypeItem { AlertId = AlertId.New() with { DatatypeId = datatypeId }, ItemId = s.ItemId, Timestamp = s.Timestamp, Value = s.Value }))
                           .ToList()
                           .AsEnumerable();
         });

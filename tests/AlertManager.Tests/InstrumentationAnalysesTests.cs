@@ -109,6 +109,7 @@ public class InstrumentationAnalysesTests
     [InlineData(40, true, new[] { Severity.Resolution, Severity.Resolution })]
     [InlineData(85, true, new[] { Severity.Warning, Severity.Warning })]
     [InlineData(40, false, new[] { Severity.Warning })]
+    [InlineData(2, true, new[] { Severity.Warning, Severity.Warning })]
     public async Task AnAlertIsAddedBackResolvedWhenItsLatestCollectionIsWithinItsLimits(double laterValue, bool configured, Severity[] expected)
     {
         var (host, plugin) = await StartAsync(configured: configured);
@@ -148,6 +149,32 @@ public class InstrumentationAnalysesTests
     }
 
     [Fact]
+    public async Task ASyntheticDatatypeWithNoRecordYetGetsANewOne()
+    {
+        var (host, plugin) = await StartAsync();
+
+        await plugin.AnalyzeDependenciesAsync([Info(Load("10:00", 90), new HealthScore()), Info(Load("10:05", 95), new HealthScore())]);
+
+        Assert.Equal(2, host.Submissions.Submitted.Count);
+        Assert.Equal(95, Assert.Single(host.Synthetics.Records).Score);
+        plugin.OnStopPlugin();
+    }
+
+    [Fact]
+    public async Task ItemsSampledAtTheSameInstantAreAnalysedApart()
+    {
+        var (host, plugin) = await StartAsync();
+        var other = Load("10:00", 90);
+        other.ItemId = new ItemId("cpu1");
+
+        await plugin.AnalyzeDependenciesAsync([Info(Load("10:00", 20)), Info(other)]);
+
+        var alert = (AlertDatatypeItem)Assert.Single(Assert.Single(host.Submissions.Submitted).Items).Alert;
+        Assert.Equal((other.ItemId, 90.0), (alert.ItemId, alert.Value!.Value));
+        plugin.OnStopPlugin();
+    }
+
+    [Fact]
     public async Task CustomAlertsAreSubmittedPerClientAndEmailSucceeds()
     {
         var (host, plugin) = await StartAsync();
@@ -162,6 +189,7 @@ public class InstrumentationAnalysesTests
         Assert.Equal([(90.0, 95.0), (40.0, 95.0), (40.0, 50.0)],
                      host.Submissions.Submitted[0].Items.Select(i => (i.Parameters!.HighValue!.Value, ((AlertDatatypeItem)i.Alert).Value!.Value)));
         Assert.Empty(host.Submissions.Submitted[1].Items);
+        Assert.All(host.Submissions.Submitted[0].Items, i => Assert.Equal(ExampleHost.DiskUsageAlert.DatatypeId, i.Alert.AlertId.DatatypeId));
 
         Assert.Equal(StatusType.NoItem, (await plugin.SubmitCustomAlerts([])).StatusType);
         Assert.Equal(2, host.Submissions.Submitted.Count);
