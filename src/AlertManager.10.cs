@@ -761,7 +761,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 var result = meta?.AlertCategory == "SECURITY";
 
                 return result;
-            }) ?? [];
+            }).ToList() ?? [];
 
 
             if(securityProfiles is null)
@@ -1034,11 +1034,11 @@ namespace Torritix.TechHub.Analytics.AlertManager
             // make a list of datatypes to retrieve.
             _datatypesToRetrieve.Clear();
             // For each changed collection profile, the datatypes registered for its techbase by
-            // ProcessMetadata are added to _datatypesToRetrieve. The indexer throws
-            // KeyNotFoundException if the profile's DatatypeId has no entry.
+            // ProcessMetadata are added to _datatypesToRetrieve. A profile whose DatatypeId is no
+            // techbase names nothing to retrieve.
             foreach (IDataTypeCollectionProfile p in changedProfiles.OfType<IDataTypeCollectionProfile>())
             {
-                var techBaseItemsToRetrieve = m_tbGuidsToDatatypeIds[p.DatatypeId];
+                var techBaseItemsToRetrieve = m_tbGuidsToDatatypeIds.GetValueOrDefault(p.DatatypeId) ?? [];
                 _datatypesToRetrieve.AddRange(techBaseItemsToRetrieve);
             }
 

@@ -328,7 +328,7 @@ namespace Torritix.TechHub.Sdk.Metadata
     /// <summary>A dependency on events the alerter subscribes to, filtered by techbase.</summary>
     public class SubscriptionBasedDependency : DependencyRulesBase
     {
-        public SubscriptionFilter? Filter { get; set; }
+        public SubscriptionFilter Filter { get; set => field = value ?? new(); } = new();
     }
 }
 
@@ -458,7 +458,7 @@ namespace Torritix.TechHub.Sdk.Common.Serialization
     {
         private static readonly JsonSerializerSettings Settings = new() { TypeNameHandling = TypeNameHandling.Auto, ObjectCreationHandling = ObjectCreationHandling.Replace };
 
-        public string Serialize(object value) => JsonConvert.SerializeObject(value, Settings);
+        public string Serialize(object value) => JsonConvert.SerializeObject(value, typeof(object), Settings);
 
         public object? Deserialize(string text, Type type) => JsonConvert.DeserializeObject(text, type, Settings);
 

@@ -126,4 +126,19 @@ public class DeliveryTests
 
         plugin.OnStopPlugin();
     }
+
+    [Fact]
+    public async Task MetadataWithSubscriptionRulesWithoutAFilterLoads()
+    {
+        var plugin = await StartAsync(new ExampleHost());
+        var serialization = new SerializationFactory();
+        var rule = new DependencyRule { DatatypeType = typeof(CpuTemperature), RetrievalOptions = RetrievalOptions.Subscription };
+        var written = Alert(AlertType.AutoGen, rule, new SubscriptionBasedDependency { DatatypeType = typeof(CpuTemperature), RetrievalOptions = RetrievalOptions.Subscription });
+
+        Assert.Equal(written.DatatypeId, plugin.DeserializeMetadata(serialization.Serialize(written)).DatatypeId);
+        // a rule reads back only as what it was
+        Assert.False(serialization.TryDeserialize<SubscriptionBasedDependency>(serialization.Serialize(rule), out _, out _));
+
+        plugin.OnStopPlugin();
+    }
 }

@@ -136,6 +136,41 @@ public class TechHubEvaluationTests
     }
 
     [Fact]
+    public async Task SecurityProfilesAreStoredInTheirNewState()
+    {
+        var host = new ExampleHost();
+        Register(host, Alert(AlertType.AutoGen, RetrievalOptions.Subscription));
+        var settings = new Dictionary<string, object> { ["AlertCategory"] = "SECURITY" };
+        var added = new DataTypeAlerterProfile { State = ProfileState.ChangeRequested, Settings = settings };
+        var set = new DataTypeAlerterProfile { ProfileId = Guid.NewGuid(), State = ProfileState.ChangeRequested, Settings = settings };
+        host.DataManager.Profiles.AddRange([added, set]);
+        var plugin = await StartAsync(host);
+
+        await plugin.EvaluateAutoGenAlertsAsync(default);
+
+        Assert.Contains((added, ProfileState.Adding), host.DataManager.StoredProfileStates);
+        Assert.Contains((set, ProfileState.Setting), host.DataManager.StoredProfileStates);
+
+        plugin.OnStopPlugin();
+    }
+
+    [Fact]
+    public async Task TechBaseEvaluationPassesOverACollectionProfileOfAnOrdinaryDatatype()
+    {
+        var host = new ExampleHost();
+        var config = Alert(AlertType.TechBase, RetrievalOptions.TechBase, techBase: TechBase.dConfig);
+        Register(host, config);
+        var profile = new DataTypeCollectionProfile { DatatypeId = DatatypeId.New(), State = ProfileState.ChangeRequested };
+        host.DataManager.Profiles.Add(profile);
+        var plugin = await StartAsync(host);
+
+        Assert.Equal([config.DatatypeId], Ids(await plugin.EvaluateTechBasesAsync(default)));
+        Assert.Equal(ProfileState.Adding, profile.State);
+
+        plugin.OnStopPlugin();
+    }
+
+    [Fact]
     public async Task TechBasesRunWhenFixedChangedOrDueForRefresh()
     {
         var host = new ExampleHost();
