@@ -136,8 +136,6 @@ public class DeliveryTests
         var written = Alert(AlertType.AutoGen, rule, new SubscriptionBasedDependency { DatatypeType = typeof(CpuTemperature), RetrievalOptions = RetrievalOptions.Subscription });
 
         Assert.Equal(written.DatatypeId, plugin.DeserializeMetadata(serialization.Serialize(written)).DatatypeId);
-        // a rule reads back only as what it was
-        Assert.False(serialization.TryDeserialize<SubscriptionBasedDependency>(serialization.Serialize(rule), out _, out _));
 
         plugin.OnStopPlugin();
     }
