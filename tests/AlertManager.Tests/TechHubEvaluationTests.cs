@@ -118,8 +118,9 @@ public class TechHubEvaluationTests
         var existingCollection = new DataTypeCollectionProfile { DatatypeId = autoGen.DatatypeId, ProfileId = Guid.NewGuid(), State = ProfileState.ChangeRequested };
         var activeCollection = new DataTypeCollectionProfile { DatatypeId = autoGen.DatatypeId, State = ProfileState.Active };
         var security = new DataTypeAlerterProfile { ProfileId = Guid.NewGuid(), State = ProfileState.ChangeRequested, Settings = new Dictionary<string, object> { ["AlertCategory"] = "SECURITY" } };
+        var newSecurity = new DataTypeAlerterProfile { State = ProfileState.ChangeRequested, Settings = security.Settings };
         var lowerCase = new DataTypeAlerterProfile { State = ProfileState.ChangeRequested, Settings = new Dictionary<string, object> { ["AlertCategory"] = "security" } };
-        host.DataManager.Profiles.AddRange([newCollection, existingCollection, activeCollection, security, lowerCase]);
+        host.DataManager.Profiles.AddRange([newCollection, existingCollection, activeCollection, security, newSecurity, lowerCase]);
         var plugin = await StartAsync(host);
 
         await plugin.EvaluateAutoGenAlertsAsync(default);
@@ -131,25 +132,8 @@ public class TechHubEvaluationTests
         Assert.Equal(ProfileState.ChangeRequested, lowerCase.State);
         Assert.Contains((newCollection, ProfileState.Adding), host.DataManager.StoredProfileStates);
         Assert.Contains((existingCollection, ProfileState.Setting), host.DataManager.StoredProfileStates);
-
-        plugin.OnStopPlugin();
-    }
-
-    [Fact]
-    public async Task SecurityProfilesAreStoredInTheirNewState()
-    {
-        var host = new ExampleHost();
-        Register(host, Alert(AlertType.AutoGen, RetrievalOptions.Subscription));
-        var settings = new Dictionary<string, object> { ["AlertCategory"] = "SECURITY" };
-        var added = new DataTypeAlerterProfile { State = ProfileState.ChangeRequested, Settings = settings };
-        var set = new DataTypeAlerterProfile { ProfileId = Guid.NewGuid(), State = ProfileState.ChangeRequested, Settings = settings };
-        host.DataManager.Profiles.AddRange([added, set]);
-        var plugin = await StartAsync(host);
-
-        await plugin.EvaluateAutoGenAlertsAsync(default);
-
-        Assert.Contains((added, ProfileState.Adding), host.DataManager.StoredProfileStates);
-        Assert.Contains((set, ProfileState.Setting), host.DataManager.StoredProfileStates);
+        Assert.Contains((security, ProfileState.Setting), host.DataManager.StoredProfileStates);
+        Assert.Contains((newSecurity, ProfileState.Adding), host.DataManager.StoredProfileStates);
 
         plugin.OnStopPlugin();
     }
