@@ -176,10 +176,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     _log.Trace($"Successfully removed request {request.RequestId} from the scheduler");
                 }
 
-                // No subscribers.
-                if (!_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == subscriptionKey.DatatypeId && kvp.Value.Any())) {
-                    await SetDatatypeStateInternalAsync(subscriptionKey.DatatypeId, DatatypeState.Ready, UserRole.Consumer, ct);
-                }
+                await ReturnToReadyIfUnrequestedAsync(subscriptionKey.DatatypeId, ct);
             }
 
             // ClientAppId cannot have multiple requests with the same ItemId. I.e., each request with the same datatype/ClentAppId combination MUST have different ItemId

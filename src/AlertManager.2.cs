@@ -127,10 +127,7 @@ namespace Torritix.TechHub.Analytics.AlertManager {
                 // Reset the state to Ready if there are no custom alert requests for the sk.DatatypeId
                 try {
                     using var _ = await _customAlertRequestsAccess.AcquireAsync(sk, ct);
-                    // No subscribers.
-                    if (!_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == sk.DatatypeId && kvp.Value.Any())) {
-                        await SetDatatypeStateInternalAsync(sk.DatatypeId, DatatypeState.Ready, UserRole.Consumer, ct);
-                    }
+                    await ReturnToReadyIfUnrequestedAsync(sk.DatatypeId, ct);
 
                     return;
                 } catch (Exception e) {
@@ -140,6 +137,13 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
             } finally {
                 linkedToken?.Dispose();
+            }
+        }
+
+        private async Task ReturnToReadyIfUnrequestedAsync(DatatypeId datatypeId, CancellationToken ct) {
+            // No subscribers.
+            if (!_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == datatypeId && kvp.Value.Any())) {
+                await SetDatatypeStateInternalAsync(datatypeId, DatatypeState.Ready, UserRole.Consumer, ct);
             }
         }
 
