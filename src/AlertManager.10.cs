@@ -166,13 +166,13 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 // placed in.
                 SubscriptionKey subscriptionKey = new SubscriptionKey(request.DatatypeId, request.ItemId);
 
-                // The dictionary indexer below throws KeyNotFoundException when no entry exists
-                // for the key, so the entry must have been loaded by GetAllClientRequestsAsync.
+                // A stored request whose datatype has no plugin metadata was never loaded into the
+                // map, so there is nothing in memory to remove for it.
                 using(await _customAlertRequestsAccess.AcquireAsync(subscriptionKey, ct))
                 {
                     // Matching by RequestId removes every copy with that id. The list itself stays
                     // in the map even when it becomes empty.
-                    _customAlertRequests[subscriptionKey].RemoveAll(r=>r.RequestId == request.RequestId);
+                    _customAlertRequests.GetValueOrDefault(subscriptionKey)?.RemoveAll(r=>r.RequestId == request.RequestId);
                     _log.Trace($"Successfully removed request {request.RequestId} from the scheduler");
                 }
 
@@ -585,7 +585,8 @@ namespace Torritix.TechHub.Analytics.AlertManager
                                    .SelectMany(v => v!.TypedDependencyData)
                                    .ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Select(x => x as ICollectionDatatypeItem)
                                    .Select(y => y!));
-                    datatypeItem[supplierInfo.Supplier.Datatype!] = typedResults.Select(kvp => kvp.Data as ICollectionDatatypeItem)!;
+                    // A collection supplier names no datatype: its items go under its own id, the one its metadata was found by.
+                    datatypeItem[supplierInfo.Supplier.Supplier.PluginId] = typedResults.Select(kvp => kvp.Data as ICollectionDatatypeItem)!;
                     Dictionary<DatatypeId, CollectionInfo> collectionInfo = [];
                     // Each datatype gets a CollectionInfo holding its item count and the sum of
                     // the item intervals, with a missing interval counting as 0. Example:
@@ -1053,7 +1054,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             _ = _ExecutedTechBases.TryAdd(Guid.NewGuid(), refreshableTechBases);
             
             // Executes the techbase alerts for techbase which have met the refresh condition                          
-            await ExecuteSuppliersAsync(deviceFilteredAlerts.SelectMany(m =>m.DependencyRules.Where(d=>(d.RetrievalOptions == RetrievalOptions.TechBase ) && (techbaseIds.ContainsKey(m.DependentDatatypeId)))), _results , ct);
+            await ExecuteSuppliersAsync(deviceFilteredAlerts.SelectMany(m =>m.DependencyRules.Where(d=>(d.RetrievalOptions == RetrievalOptions.TechBase ) && (techbaseIds.ContainsKey(d.DependentDatatypeId)))), _results , ct);
             
 
             // The suppliers receive only TechBase-retrieval rules whose DependentDatatypeId is one
@@ -1215,10 +1216,10 @@ namespace Torritix.TechHub.Analytics.AlertManager
         bool hasAlerts = false;
         /// <summary>
         /// Reads the single alert-existence item from the connectivity state's analysis result. The
-        /// hasAlerts flag is updated for the next call, and a hidden ActiveState is always
-        /// returned.
+        /// hasAlerts flag is updated for the next call, the alerts to clear are removed from the
+        /// caller's results, and a hidden ActiveState is always returned.
         /// </summary>
-        private async Task<ActiveState> CheckForAlertPresenceAsync(ConnectivityState connectivityState, IEnumerable<AlertTriggered> results, CancellationToken ct)
+        private async Task<ActiveState> CheckForAlertPresenceAsync(ConnectivityState connectivityState, List<AlertTriggered> results, CancellationToken ct)
         {
             // The analysis result for AlerterDatatypeId must be present; without it the method
             // throws instead of guessing the state.
@@ -1260,7 +1261,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             if (_clearSynchronousAlertsOnStateChange)
             {
                 _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null && a.@Alert.PreventSynchronousState==false).Count()}");
-                results = results.Where(a => a.@Alert == null || a.@Alert.PreventSynchronousState==true);
+                results.RemoveAll(a => !(a.@Alert == null || a.@Alert.PreventSynchronousState==true));
                 _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null && a.@Alert.PreventSynchronousState==false).Count()}");
 
                 _clearSynchronousAlertsOnStateChange = false;
@@ -1278,13 +1279,13 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 if (hasAlerts == true)
                     {
                         _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null).Count()}");
-                        results = results.Where(a => a.@Alert == null || a.@Alert.PreventSynchronousState==true);
+                        results.RemoveAll(a => !(a.@Alert == null || a.@Alert.PreventSynchronousState==true));
                         _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null).Count()}");
                     }
                     else
                     {
                         _log.Trace($"No Alert key present - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null).Count()}");
-                        results = results.Where(a => a.@Alert == null);
+                        results.RemoveAll(a => a.@Alert != null);
                         _log.Trace($"No Alert key present - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null).Count()}");
 
                     }

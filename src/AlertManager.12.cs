@@ -54,14 +54,13 @@ namespace Torritix.TechHub.Analytics.AlertManager
         private Dictionary<ClientAppId, IAlertParameters> AggregateParameterInstances(SubscriptionKey key, Dictionary<ClientAppId, IAlertParameters> requestedParameters)
         {
             // if a subscription already exists, aggregate with the new observer's parameters
-            IEnumerable<KeyValuePair<ClientAppId, IAlertParameters>> existingParameters = _observers.TryGetValue(key, out var obs) ? obs.Where(kvp => requestedParameters.ContainsValue(kvp.Value.Params)).Select(kvp => new KeyValuePair<ClientAppId, IAlertParameters>(kvp.Key, kvp.Value.Params)) : Enumerable.Empty<KeyValuePair<ClientAppId, IAlertParameters>>();
+            IEnumerable<KeyValuePair<ClientAppId, IAlertParameters>> existingParameters = _observers.TryGetValue(key, out var obs) ? obs.Where(kvp => requestedParameters.ContainsValue(kvp.Value.Params) && !requestedParameters.ContainsKey(kvp.Key)).Select(kvp => new KeyValuePair<ClientAppId, IAlertParameters>(kvp.Key, kvp.Value.Params)) : Enumerable.Empty<KeyValuePair<ClientAppId, IAlertParameters>>();
 
             // Only existing observers whose Params equal one of the requested values are kept, so
-            // with requested {A:p1} and stored {A:p1, B:p1, C:p2}, C is dropped, Union removes the
-            // repeated A:p1 pair, and the result is {A:p1, B:p1}. If no subscription exists for
-            // the key, the requested parameters come back unchanged. A client app found in both
-            // sources with unequal parameters gives two pairs with one key, and ToDictionary
-            // throws ArgumentException.
+            // with requested {A:p1} and stored {A:p1, B:p1, C:p2}, C is dropped, the stored A is
+            // left to the requested one, and the result is {A:p1, B:p1}. If no subscription exists
+            // for the key, the requested parameters come back unchanged. A client app found in both
+            // sources keeps its requested parameters.
             return requestedParameters.Union(existingParameters).ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
         }
 

@@ -54,7 +54,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             await this._notificationSupport.WaitForStartAsync(ct);
             // The parameters come from the matching datatype's DefaultAlertParameters, so callers
             // of this method cannot supply their own.
-            await this.SubscribeForAlertsInternalAsync(clientAppId, datatypeId, itemId, this.AvailableDatatypeMetadata.FirstOrDefault(m => m.DatatypeId == datatypeId).DefaultAlertParameters, observer, ct);
+            await this.SubscribeForAlertsInternalAsync(clientAppId, datatypeId, itemId, (this.AvailableDatatypeMetadata.FirstOrDefault(m => m.DatatypeId == datatypeId) ?? throw new KeyNotFoundException($"Unknown datatype {datatypeId}")).DefaultAlertParameters, observer, ct);
         }
 
         private async Task SetDatatypeStateInternalAsync(DatatypeId datatypeId, DatatypeState state, UserRole role, CancellationToken ct)

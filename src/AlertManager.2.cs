@@ -19,6 +19,7 @@ using Torritix.TechHub.Metadata.Interfaces;
 using Torritix.TechHub.Sdk.Common.DtpContexts;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Common.Utilities.Concurrency;
+using Torritix.TechHub.Sdk.Common.Utilities.Extensions;
 using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 using Torritix.TechHub.Sdk.Exceptions;
@@ -52,6 +53,14 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
             request.WatchExpiry(async r => {
                 try {
+                    // A request cancelled before it expired is no longer held: the client's newer request stays.
+                    var key = new SubscriptionKey(r.DatatypeId, r.ItemId);
+                    using (await _customAlertRequestsAccess.AcquireAsync(key, _tokenSource.Token)) {
+                        if (!_customAlertRequests.TryGetValue(key, out var held) || !held.Any(x => x.RequestId == r.RequestId)) {
+                            return;
+                        }
+                    }
+
                     _log.Info($"Removing expired request {r.RequestId} for {r.DatatypeId} by {r.ClientAppId}");
                     await CancelCustomAlertRequestAsync(r.ClientAppId, r.DatatypeId, r.ItemId, _tokenSource.Token);
                     r.Stop();
@@ -112,6 +121,7 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
                         await _analyticsDm.RemoveCustomAlertRequestAsync(request.RequestId, ct);
                         _customAlertRequests[sk].RemoveAll(r => r.RequestId == request.RequestId);
+                        request.Stop();
                     }
                 } catch (NoRecordsDeletedException) {
                     _log.Warning($"No record for {request.DatatypeId} {(request.ItemId.IsSpecific ? $"and item id {request.ItemId}" : "")} by client {clientAppId} was found in the database");
@@ -141,8 +151,8 @@ namespace Torritix.TechHub.Analytics.AlertManager {
         }
 
         private async Task ReturnToReadyIfUnrequestedAsync(DatatypeId datatypeId, CancellationToken ct) {
-            // No subscribers.
-            if (!_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == datatypeId && kvp.Value.Any())) {
+            // No subscribers; a datatype that no plugin describes has no state to return.
+            if (GetMetadata(datatypeId) is not null && !_customAlertRequests.Any(kvp => kvp.Key.DatatypeId == datatypeId && kvp.Value.Any())) {
                 await SetDatatypeStateInternalAsync(datatypeId, DatatypeState.Ready, UserRole.Consumer, ct);
             }
         }
@@ -181,7 +191,7 @@ namespace Torritix.TechHub.Analytics.AlertManager {
 
             await _notificationSupport.WaitForStartAsync(ct);
             await SubscribeForAlertsInternalAsync(clientAppId, datatypeId, itemId,
-                AvailableDatatypeMetadata.FirstOrDefault(m => m.DatatypeId == datatypeId)!.DefaultAlertParameters, observer, ct);
+                (AvailableDatatypeMetadata.FirstOrDefault(m => m.DatatypeId == datatypeId) ?? throw new KeyNotFoundException($"Unknown datatype {datatypeId}")).DefaultAlertParameters, observer, ct);
         }
 
 
@@ -211,6 +221,7 @@ namespace Torritix.TechHub.Analytics.AlertManager {
             await _notificationSupport.WaitForStartAsync(ct);
 
             foreach (var (datatypeId, observers) in await GetObserversToRemoveAsync(clientAppId, ct)) {
+                using var _ = await _observersAccess.DisposableWaitAsync(ct);
                 if (!observers.Remove(clientAppId)) {
                     _log.Error("INVALID CONFIGURATION: Client is not subscribed to the datatypeId even though an observer was found");
                 }

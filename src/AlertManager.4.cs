@@ -115,7 +115,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
                     }
                 }
 
-                subscribedObservers = subscribedObservers.Concat(matchingObservers);
+                subscribedObservers = subscribedObservers.Concat(matchingObservers).ToList();
             }
 
             var observers = subscribedObservers?
@@ -195,7 +195,10 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         // throws DisabledDatatypeException if the datatype is disabled
         ThrowIfDisabledDatatype(datatypeId);
 
-        AddObserver(observers!, clientAppId, datatypeId, parameters, observer);
+        using (await _observersAccess.DisposableWaitAsync(ct))
+        {
+            AddObserver(observers!, clientAppId, datatypeId, parameters, observer);
+        }
     }
 
     /// <summary>
@@ -234,7 +237,12 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
                 supposedParameterType);
         }
 
-        observers[clientAppId] = new ObserverAndParameters(observer, parameters);
+        // a subscription of the same client made since TryGetRelevantObserversAsync checked is not overwritten
+        if (!observers.TryAdd(clientAppId, new ObserverAndParameters(observer, parameters)))
+        {
+            throw new InvalidOperationException(
+                $"Client {clientAppId} is already subscribed for alert datatypes with id {datatypeId}");
+        }
     }
 
     /// <summary>
@@ -252,6 +260,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     {
         foreach (var observers in await GetObserversToRemoveAsync(clientAppId, datatypeId, itemId, ct))
         {
+            using var _ = await _observersAccess.DisposableWaitAsync(ct);
             if (!observers.Remove(clientAppId))
             {
                 _log.Warning($"Client {clientAppId} is not currently subscribed for " +

@@ -40,7 +40,8 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
 
                 return _observers
                     .Where(kvp => kvp.Key.DatatypeId == datatypeId && kvp.Value.ContainsKey(clientAppId))
-                    .Select(kvp => kvp.Value);
+                    .Select(kvp => kvp.Value)
+                    .ToList();
             }
 
             var k = new SubscriptionKey(datatypeId, itemId);
@@ -59,14 +60,14 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         {
             return _observers
                 .Where(kvp => kvp.Value.ContainsKey(clientAppId))
-                .Select(kvp => (kvp.Key.DatatypeId, kvp.Value));
+                .Select(kvp => (kvp.Key.DatatypeId, kvp.Value))
+                .ToList();
         }
     }
 
     private async Task RunRealTimeAlertAsync(DatatypeId datatypeId, IEnumerable<ICollectionDatatypeItem> data, CancellationToken ct)
     {
         var dependenciesPerformance = new Performance();
-        var performance = new Performance();
         try
         {
             var tasks = new List<Task>();
@@ -81,6 +82,8 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
 
                 var task = Task.Run(async () =>
                 {
+                    // each task times its own handling: the tasks run at once
+                    var performance = new Performance();
                     var alerts = RunAlertInternal(metadata,
                         ItemId.All,
                         new Dictionary<ClientAppId, IAlertParameters>(),
@@ -120,7 +123,7 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
         Dictionary<(Type plugin, DatatypeId datatypeId), List<DependencySample>> dependencies,
         CancellationToken ct)
     {
-        return StartedPlugins.FirstOrDefault(p => p.GetDatatypeMetadata().Any(m => m.DatatypeId == metadata.DatatypeId))!.RunAlert(metadata.DatatypeId, itemId, parameters, dependencies.ToDictionary(kvp => kvp.Key.plugin, kvp => kvp.Value.Select(x => x.ToSampleData())), ct);
+        return StartedPlugins.FirstOrDefault(p => p.GetDatatypeMetadata().Any(m => m.DatatypeId == metadata.DatatypeId))!.RunAlert(metadata.DatatypeId, itemId, parameters, dependencies.GroupBy(kvp => kvp.Key.plugin).ToDictionary(g => g.Key, g => g.SelectMany(kvp => kvp.Value).Select(x => x.ToSampleData())), ct);
     }
 
     private void CallbackClientAlerts(DatatypeId datatypeId, Dictionary<ClientAppId, IEnumerable<(IAlertParameters parameters, IAlertDatatypeItem item)>> alertSet)

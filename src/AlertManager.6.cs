@@ -78,8 +78,8 @@ public partial class AlertManager
 
         var alertId = GuidIdentifier<AlertId>.New();
 
-        // Re-keying by DatatypeType alone throws if two dependency keys share a type.
-        var inputQuality = ComputeScore(metadata, fromTime, toTime, dependencies.ToDictionary(kvp => kvp.Key.DatatypeType, kvp => kvp.Value));
+        // Re-keyed by DatatypeType alone: the samples of dependency keys that share a type are taken together.
+        var inputQuality = ComputeScore(metadata, fromTime, toTime, dependencies.GroupBy(kvp => kvp.Key.DatatypeType).ToDictionary(g => g.Key, g => g.SelectMany(kvp => kvp.Value).ToList()));
 
         foreach (var alertTuple in alerts)
         {

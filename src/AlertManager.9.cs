@@ -52,6 +52,8 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     alert = x.Item1
                 })
                 .Where(x => (x.cs?.AlertParameters ?? null) != null)
+                // an alert resolved on an earlier pass is in the collection already
+                .Where(x => (x.alert as IAlertItem)?.Severity != Severity.Resolution)
                 .Select(x => new
                 {
                     alert = x.alert,
@@ -537,7 +539,8 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         }
 
                         // Runs after each key's alerts, so the whole pending collection is checked
-                        // again every pass, including alerts added or resolved in earlier passes.
+                        // again every pass, including alerts added in earlier passes; those resolved
+                        // already are passed over.
                         await CheckAlertResolutions(awaitingSubmission);
                     }
 

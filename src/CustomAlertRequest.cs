@@ -32,6 +32,11 @@ namespace Torritix.TechHub.Analytics.AlertManager
         private readonly CancellationTokenSource _cts = new CancellationTokenSource();
 
         /// <summary>
+        /// The longest wait Task.Delay takes at once (about 49.7 days).
+        /// </summary>
+        private static readonly TimeSpan MaxDelay = TimeSpan.FromMilliseconds(uint.MaxValue - 1);
+
+        /// <summary>
         ///     Initialize a new instance of the <see cref="CustomAlertRequest" /> class.
         /// </summary>
         /// <param name="customAlertRequest"><see cref="CustomAlertRequestData" /> with the request data to track.</param>
@@ -103,6 +108,10 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         // ahead waits 30 s, while an Expires already passed waits zero and the
                         // callback runs at once.
                         var delay = this.Expires - DateTimeOffset.UtcNow;
+                        // A longer wait is taken in parts of MaxDelay.
+                        for (; delay > MaxDelay; delay = this.Expires - DateTimeOffset.UtcNow) {
+                            await Task.Delay(MaxDelay, this._cts.Token);
+                        }
                         await Task.Delay(delay > TimeSpan.Zero ? delay : TimeSpan.Zero, this._cts.Token);
                         // The callback runs only if the wait completed without cancellation.
                         await onExpiry(this);

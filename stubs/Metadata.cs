@@ -50,6 +50,9 @@ namespace Torritix.TechHub.Sdk.Metadata
 
         /// <summary>The datatype depended on by id; <see cref="DatatypeId.Empty"/> when the rule names none.</summary>
         public DatatypeId DatatypeId { get; init; } = DatatypeId.Empty;
+
+        /// <summary>The techbase (or other datatype) the rule's alerts depend on; <see cref="DatatypeId.Empty"/> for none.</summary>
+        public DatatypeId DependentDatatypeId { get; init; } = DatatypeId.Empty;
     }
 
     public class DependencyRule : DependencyRulesBase;
@@ -94,9 +97,6 @@ namespace Torritix.TechHub.Metadata.Interfaces
 
         /// <summary>The datatype whose alerts this metadata raises.</summary>
         DatatypeId AlertDatatypeId => DatatypeId;
-
-        /// <summary>The techbase (or other datatype) the alerts depend on; <see cref="DatatypeId.Empty"/> for none.</summary>
-        DatatypeId DependentDatatypeId => DatatypeId.Empty;
     }
 
     public class AlertDatatypeMetadata : IAlertDatatypeMetadata
@@ -122,7 +122,5 @@ namespace Torritix.TechHub.Metadata.Interfaces
         public Guid PluginId { get; init; }
 
         public string PluginVersion { get; init; } = "1.0";
-
-        public DatatypeId DependentDatatypeId { get; init; } = DatatypeId.Empty;
     }
 }

@@ -123,6 +123,19 @@ public class InstrumentationAnalysesTests
         plugin.OnStopPlugin();
     }
 
+    [Fact]
+    public async Task AnAlertResolvedOnOnePassIsNotAddedBackOnTheNext()
+    {
+        var (host, plugin) = await StartAsync();
+
+        // the collection and its analysis are two dependency keys, each with a pass of its own
+        await plugin.AnalyzeDependenciesAsync([Info(Load("10:00", 95), new CpuLoadMean()), Info(Load("10:02", 40), new CpuLoadMean())]);
+
+        var submitted = Assert.Single(host.Submissions.Submitted);
+        Assert.Equal(2, submitted.Items.Count(i => i.Alert.AlertId.DatatypeId == CpuLoadAlert.DatatypeId));
+        plugin.OnStopPlugin();
+    }
+
     [Theory]
     [InlineData(false)]
     [InlineData(true)]

@@ -4,6 +4,8 @@ using Torritix.TechHub.Common.PluginInterfaces.Analytics;
 using Torritix.TechHub.Configuration;
 using Torritix.TechHub.Sdk.Common.Identifiers;
 using Torritix.TechHub.Sdk.Exceptions;
+using Torritix.TechHub.Sdk.Common.Utilities.Logging;
+using Torritix.TechHub.Analytics.AlertManager;
 using Xunit;
 
 namespace AlertManager.Tests;
@@ -70,12 +72,30 @@ public class RequestTests
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "c:", TimeSpan.FromMilliseconds(100)), default);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "d:", TimeSpan.Zero), default);
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "e:"), default);
+        // cancelled before it expires and made anew: the old request's expiry leaves the new one
+        await plugin.RegisterCustomAlertRequestAsync(Request(OtherApp, Disk, "f:", TimeSpan.FromMilliseconds(100)), default);
+        await plugin.CancelAllClientRequestsAsync(OtherApp, default);
+        await plugin.RegisterCustomAlertRequestAsync(Request(OtherApp, Disk, "f:"), default);
 
-        Assert.True(await ExampleHost.WaitUntilAsync(() => Task.FromResult(host.DataManager.CustomAlertRequests.Count == 2), TimeSpan.FromSeconds(5)));
+        Assert.True(await ExampleHost.WaitUntilAsync(() => Task.FromResult(host.DataManager.CustomAlertRequests.Count == 3), TimeSpan.FromSeconds(5)));
         await Task.Delay(200);
-        Assert.Equal(["d:", "e:"], host.DataManager.CustomAlertRequests.Select(r => r.ItemId.Value).Order());
+        Assert.Equal(["d:", "e:", "f:"], host.DataManager.CustomAlertRequests.Select(r => r.ItemId.Value).Order());
         // the expired one is gone from memory too
         await plugin.RegisterCustomAlertRequestAsync(Request(ExampleHost.ClientApp, Disk, "c:"), default);
+    }
+
+    [Fact]
+    public void ARequestLongerThanOneTimerWaitIsWatched()
+    {
+        var log = new WarningsAndErrors();
+        var request = new CustomAlertRequest(Request(ExampleHost.ClientApp, Disk, duration: TimeSpan.FromDays(60)), log);
+
+        request.WatchExpiry(_ => Task.CompletedTask);
+        request.Stop();
+
+        // the watch was waiting: stopped, it ends cancelled, not failed
+        Assert.True(SpinWait.SpinUntil(() => log.Lines.Count > 0, TimeSpan.FromSeconds(5)));
+        Assert.StartsWith("Warning", Assert.Single(log.Lines));
     }
 
     [Fact]
@@ -152,6 +172,31 @@ public class RequestTests
 
         Assert.True(await ExampleHost.WaitUntilAsync(async () => await plugin.GetDatatypeStateAsync(Disk, default) == DatatypeState.AdminDisabled, TimeSpan.FromSeconds(5)));
         Assert.Equal(DatatypeState.AdminDisabled, host.DataManager.DatatypeStates[Disk]);
+    }
+
+    private sealed class WarningsAndErrors : IDtpLog
+    {
+        public List<string> Lines { get; } = [];
+
+        public IDtpLog Trace(params object?[] parts) => this;
+
+        public IDtpLog Debug(params object?[] parts) => this;
+
+        public IDtpLog Info(params object?[] parts) => this;
+
+        public IDtpLog Warning(params object?[] parts) => Add("Warning", parts);
+
+        public IDtpLog Error(params object?[] parts) => Add("Error", parts);
+
+        private IDtpLog Add(string level, object?[] parts)
+        {
+            lock (Lines)
+            {
+                Lines.Add($"{level} {string.Join(" ", parts)}");
+            }
+
+            return this;
+        }
     }
 
     private sealed class FailingOnceDataManager : AnalyticsDataManager

@@ -126,6 +126,9 @@ public class SubscriptionTests
         await plugin.SetDatatypeStateAsync(cpu, DatatypeState.Ready, UserRole.Consumer, default);
         await plugin.RegisterCustomAlertRequestAsync(new(ExampleHost.ClientApp, cpu, ItemId.All, new ThresholdParameters(5, 50), Timeout.InfiniteTimeSpan), default);
         Assert.Equal(DatatypeState.Requested, await plugin.GetDatatypeStateAsync(cpu, default));
+        // the client also watches with the limits another client requests: its own request's limits count
+        await plugin.RegisterCustomAlertRequestAsync(new(OtherApp, cpu, ItemId.All, new ThresholdParameters(0, 92), Timeout.InfiniteTimeSpan), default);
+        await plugin.SubscribeForCustomAlertsAsync(ExampleHost.ClientApp, cpu, ItemId.All, new ThresholdParameters(0, 92), new Observer(), default);
 
         // 60 lies within the default limits and above the client's
         host.Streaming.Publish(CpuTemperature.Id, [new ItemAndAppIds<ICollectionDatatypeItem>(new CpuTemperature { Value = 60 })]);

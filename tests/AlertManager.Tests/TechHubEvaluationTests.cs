@@ -20,8 +20,7 @@ public class TechHubEvaluationTests
         DatatypeId = id ?? (techBase is { } tb ? tb.GetTechBaseGuid() : DatatypeId.New()),
         Name = $"{type} alert",
         AlertType = type,
-        DependencyRules = [new DependencyRule { DatatypeType = typeof(CpuTemperature), RetrievalOptions = retrieval }],
-        DependentDatatypeId = techBase is { } t ? t.GetTechBaseGuid() : DatatypeId.Empty,
+        DependencyRules = [new DependencyRule { DatatypeType = typeof(CpuTemperature), RetrievalOptions = retrieval, DependentDatatypeId = techBase is { } t ? t.GetTechBaseGuid() : DatatypeId.Empty }],
         AlertParametersType = typeof(ThresholdParameters),
     };
 
@@ -162,7 +161,9 @@ public class TechHubEvaluationTests
         var changeList = Alert(AlertType.TechBase, RetrievalOptions.TechBase, techBase: TechBase.dChangeList);
         var config = Alert(AlertType.TechBase, RetrievalOptions.TechBase, techBase: TechBase.dConfig);
         var subscription = Alert(AlertType.TechBase, RetrievalOptions.Subscription, techBase: TechBase.dOS);
-        Register(host, agent, changeList, config, subscription);
+        // a thermal alert whose rule depends on the change list runs with the change list
+        var thermalOnChange = Alert(AlertType.TechBase, RetrievalOptions.TechBase, new DatatypeId(TechBase.dThermal.GetTechBaseGuid()), TechBase.dChangeList);
+        Register(host, agent, changeList, config, subscription, thermalOnChange);
         host.DataManager.TechBaseRefreshIntervalSeconds = 3600;
         var plugin = await StartAsync(host);
 
@@ -170,7 +171,7 @@ public class TechHubEvaluationTests
         Assert.Equal([agent.DatatypeId, config.DatatypeId], Ids(await plugin.EvaluateTechBasesAsync(default)));
         // refreshed just now: only the fixed set, and the change list once one is counted
         host.DataManager.ChangeLists.Add("upstream change");
-        Assert.Equal([agent.DatatypeId, changeList.DatatypeId], Ids(await plugin.EvaluateTechBasesAsync(default)));
+        Assert.Equal([agent.DatatypeId, changeList.DatatypeId, thermalOnChange.DatatypeId], Ids(await plugin.EvaluateTechBasesAsync(default)));
         // a refresh interval of zero has always elapsed
         host.DataManager.ChangeLists.Clear();
         host.DataManager.TechBaseRefreshIntervalSeconds = 0;
@@ -214,6 +215,9 @@ public class TechHubEvaluationTests
         // the request of the known datatype is held, so it can be cancelled; the other one never was
         await plugin.CancelCustomAlertRequestAsync(ExampleHost.ClientApp, support.DatatypeId, ItemId.All, default);
         await Assert.ThrowsAsync<AggregateException>(() => plugin.CancelCustomAlertRequestAsync(ExampleHost.ClientApp, unknown, ItemId.All, default));
+        // cancelling all of the client's requests removes the stored one of the unknown datatype as well
+        await plugin.CancelAllClientRequestsAsync(ExampleHost.ClientApp, default);
+        Assert.Empty(host.DataManager.CustomAlertRequests);
 
         plugin.OnStopPlugin();
     }
