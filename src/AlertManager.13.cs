@@ -55,11 +55,22 @@ public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatyp
     // Find real-time alerts for this data type, and add them to the database.
     var       parametersByAppId = new Dictionary<ClientAppId, List<(IAlertParameters, IAlertDatatypeItem)>>();
 
-    foreach (var (key, requests) in _customAlertRequests.Where(kvp => kvp.Key.DatatypeId == metadata.DatatypeId))
+    // the requests and observers are read under their locks: clients register and subscribe meanwhile
+    List<(SubscriptionKey, List<CustomAlertRequest>)> heldRequests;
+    using (await _customAlertRequestsAccess.AcquireAsync(ct))
+    {
+      heldRequests = _customAlertRequests.Where(kvp => kvp.Key.DatatypeId == metadata.DatatypeId).Select(kvp => (kvp.Key, kvp.Value.ToList())).ToList();
+    }
+
+    foreach (var (key, requests) in heldRequests)
     {
       var dict = requests.ToDictionary(x => x.ClientAppId, x => x.Parameters);
 
-      var parametersByClient = AggregateParameterInstances(key, dict);
+      Dictionary<ClientAppId, IAlertParameters> parametersByClient;
+      using (await _observersAccess.DisposableWaitAsync(ct))
+      {
+        parametersByClient = AggregateParameterInstances(key, dict);
+      }
 
       try
       {
