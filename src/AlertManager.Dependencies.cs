@@ -11,7 +11,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
     }
 }
 
-// Imported by AlertManager.2.cs; the plugin has no event processors of its own.
+// Imported by AlertManager.PublicMethods.cs; the plugin has no event processors of its own.
 namespace Torritix.TechHub.Analytics.AlertManager.EventProcessors
 {
 }

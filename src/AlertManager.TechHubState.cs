@@ -15,7 +15,7 @@ using Torritix.TechHub.Sdk.Common.Utilities.Logging;
 
 namespace Torritix.TechHub.Analytics.AlertManager
 {
-    /// <summary>The state the TechHub evaluations (AlertManager.10.cs) keep.</summary>
+    /// <summary>The state the TechHub evaluations (AlertManager.TechHubEvaluations.cs) keep.</summary>
     public partial class AlertManager
     {
         private readonly IAgentInfo? _agentInfo;
