@@ -45,7 +45,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
         private async Task CheckAlertResolutions(IAlertsDatatypeCollection alerts)
         {
             // For any alerts that involve instrumentation data, check to see if the collection after their timestamp has them resolved
-            var alertsWith = alerts.Items
+            var alertsWithParameters = alerts.Items
                 .Select(x => new
                 {
                     cs = MetadataProvider.GetConfigurationServices<IAlertConfigurationServices>(x.Item1.AlertId.DatatypeId),
@@ -61,11 +61,11 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     parameters = (AlertParameters)x.cs!.AlertParameters!
                 });
 
-            // Filled completely before any alert is changed, so the lazy alertsWith query has
+            // Filled completely before any alert is changed, so the lazy alertsWithParameters query has
             // finished reading alerts.Items before AddItem appends to that collection.
             List<(CollectionInfo collParams, IAlertParameters parameters, IAlertDatatypeItem alert)> collectionAlerts = new List<(CollectionInfo collParams, IAlertParameters parameters, IAlertDatatypeItem alert)>();
 
-            foreach (var item in alertsWith)
+            foreach (var item in alertsWithParameters)
             {
                 // The collection id is derived from the alert parameters through
                 // GetHashAsUkConfigId, not from the alert item.

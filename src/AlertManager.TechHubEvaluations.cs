@@ -267,7 +267,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
          /// <summary>
          /// Rebuilds the in-memory request map from the stored custom alert requests. It then
          /// replaces the contents of _customAlertRequests and records the earliest expiry in
-         /// CustomAlertRequestsMinDurationTicks.
+         /// _customAlertRequestsMinExpirationTicks.
          /// </summary>
          private async Task GetAllClientRequestsAsync(CancellationToken ct)
         {
@@ -311,7 +311,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 }
 
                 // Track the minimum request duration
-                CustomAlertRequestsMinDurationTicks = minRequestExpirationTicks;
+                _customAlertRequestsMinExpirationTicks = minRequestExpirationTicks;
             }
 
 
@@ -785,16 +785,16 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
 
 
-            var CollectionProfiles = changedProfiles!.OfType<IDataTypeCollectionProfile>().ToList();
+            var collectionProfiles = changedProfiles!.OfType<IDataTypeCollectionProfile>().ToList();
 
-            if(CollectionProfiles is null)
+            if(collectionProfiles is null)
             {
                 _log.Trace("UpdateConfigurationProfileFromRequests: no collection profiles to process");
             }
 
 
             // now set the state from change requested to etiher adding, setting, or removing
-            foreach (IDataTypeCollectionProfile p in CollectionProfiles!)
+            foreach (IDataTypeCollectionProfile p in collectionProfiles!)
             {
 
                 _log.Trace($"Processing profile: {p.DatatypeId}");
@@ -804,7 +804,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 p.State = p.ProfileId.IsEmpty ? ProfileState.Adding : ProfileState.Setting;
 
                 _log.Trace($"setting profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
-                IConfigurationProfile[] updatedProfiles = await _analyticsDm.SetConfigurationProfilesAsync(CollectionProfiles, ct);
+                IConfigurationProfile[] updatedProfiles = await _analyticsDm.SetConfigurationProfilesAsync(collectionProfiles, ct);
                 _log.Trace($"set profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
 
                 _log.Trace($"Profile processed: {p.DatatypeId}");
@@ -997,7 +997,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             // but that's a lot of redundancy and basically a one time operation.
             List<TechBase> datatypesWithoutIds = [];           
             // Collects every techbase yielded in this run so it can be recorded in
-            // _ExecutedTechBases below.
+            // _executedTechBases below.
             List<TechBase> refreshableTechBases = [];
 
             // Maps each yielded techbase's Guid to the techbase. It is used to keep matching alert
@@ -1036,7 +1036,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
             // techbase names nothing to retrieve.
             foreach (IDataTypeCollectionProfile p in changedProfiles.OfType<IDataTypeCollectionProfile>())
             {
-                var techBaseItemsToRetrieve = m_tbGuidsToDatatypeIds.GetValueOrDefault(p.DatatypeId) ?? [];
+                var techBaseItemsToRetrieve = _techBaseGuidsToDatatypeIds.GetValueOrDefault(p.DatatypeId) ?? [];
                 _datatypesToRetrieve.AddRange(techBaseItemsToRetrieve);
             }
 
@@ -1051,7 +1051,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
             // A new Guid key always makes TryAdd succeed, so each run's techbase list is stored
             // alongside earlier ones instead of replacing them.
-            _ = _ExecutedTechBases.TryAdd(Guid.NewGuid(), refreshableTechBases);
+            _ = _executedTechBases.TryAdd(Guid.NewGuid(), refreshableTechBases);
             
             // Executes the techbase alerts for techbase which have met the refresh condition                          
             await ExecuteSuppliersAsync(deviceFilteredAlerts.SelectMany(m =>m.DependencyRules.Where(d=>(d.RetrievalOptions == RetrievalOptions.TechBase ) && (techbaseIds.ContainsKey(d.DependentDatatypeId)))), _results , ct);
@@ -1108,9 +1108,9 @@ namespace Torritix.TechHub.Analytics.AlertManager
             foreach (TechBase techbase in techbaseIds)
             {
                 // Adds this datatype to each named techbase's list. The indexer throws
-                // KeyNotFoundException if m_tbGuidsToDatatypeIds has no entry for that techbase
+                // KeyNotFoundException if _techBaseGuidsToDatatypeIds has no entry for that techbase
                 // Guid.
-                m_tbGuidsToDatatypeIds[techbase.GetTechBaseGuid()].Add(metadata.DatatypeId);
+                _techBaseGuidsToDatatypeIds[techbase.GetTechBaseGuid()].Add(metadata.DatatypeId);
             }
             return metadata;
         }

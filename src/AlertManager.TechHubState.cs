@@ -24,14 +24,14 @@ namespace Torritix.TechHub.Analytics.AlertManager
         private readonly AsyncLock _lock = new();
         private Dictionary<DatatypeId, bool> _datatypesWithPendingStateChanges = new();
         // the alert datatypes whose subscriptions name each techbase, by techbase id
-        private readonly Dictionary<Guid, List<DatatypeId>> m_tbGuidsToDatatypeIds = Enum.GetValues<TechBase>().ToDictionary(tb => tb.GetTechBaseGuid(), _ => new List<DatatypeId>());
+        private readonly Dictionary<Guid, List<DatatypeId>> _techBaseGuidsToDatatypeIds = Enum.GetValues<TechBase>().ToDictionary(tb => tb.GetTechBaseGuid(), _ => new List<DatatypeId>());
         private readonly List<DatatypeId> _datatypesToRetrieve = [];
-        private readonly ConcurrentDictionary<Guid, List<TechBase>> _ExecutedTechBases = new();
+        private readonly ConcurrentDictionary<Guid, List<TechBase>> _executedTechBases = new();
         private readonly List<AlertTriggered> _results = [];
         private List<AlertTriggered> _currentAlerts = [];
         private OsVersion? _osInfo;
         private bool _clearSynchronousAlertsOnStateChange;
-        private long CustomAlertRequestsMinDurationTicks = long.MaxValue;
+        private long _customAlertRequestsMinExpirationTicks = long.MaxValue;
         private DateTimeNotificationService? _refreshNotificationService;
 
         /// <summary>Alerts run only for datatypes this device has the hardware for.</summary>
