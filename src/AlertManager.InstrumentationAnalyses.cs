@@ -51,7 +51,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     cs = MetadataProvider.GetConfigurationServices<IAlertConfigurationServices>(x.Item1.AlertId.DatatypeId),
                     alert = x.Item1
                 })
-                .Where(x => (x.cs?.AlertParameters ?? null) != null)
+                .Where(x => x.cs?.AlertParameters != null)
                 // an alert resolved on an earlier pass is in the collection already
                 .Where(x => (x.alert as IAlertItem)?.Severity != Severity.Resolution)
                 .Select(x => new
@@ -200,7 +200,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         // in the window play no further part. Each profile entry is rebuilt as a
                         // DependencySample carrying that dependency's DatatypeCount, Source and
                         // RetrievalOptions.
-                        if (sample is ICollectionDatatypeItem csample)
+                        if (sample is ICollectionDatatypeItem)
                             instrumentationProfiles.Add(dependencyInfo.Profile.Select(d => new DependencySample(d.Source!.DatatypeCount, d.Source, (RetrievalOptions)d.RetrievalOptions)).ToList());
                     }
 
@@ -324,7 +324,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         collections[dependencyType.Datatype][dependencyType.ItemType] = parameterCollections;
                     }
 
-                    List<BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample> GetDependenciesNeedingAnalysis(List<BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample> dependencies)
+                    List<DependencySample> GetDependenciesNeedingAnalysis(List<DependencySample> dependencies)
                     {
                         // Synthetic and other sources are dropped, so a target holds only the
                         // collection and analysis steps produced here.
@@ -335,7 +335,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     // group whose key stands for all of them, so equivalent samples in one window
                     // are ingested and analyzed once. The query is lazy and is evaluated again by
                     // the Any check and by the foreach.
-                    var analysisTargets = instrumentationProfiles.GroupBy(x => x, new DependencyEqualityComparer<BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample>()).
+                    var analysisTargets = instrumentationProfiles.GroupBy(x => x, new DependencyEqualityComparer<DependencySample>()).
                         Select(g => GetDependenciesNeedingAnalysis(g.Key))
                         .Where(x => x.Any());
 
@@ -387,7 +387,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                                 // unchanged target is analyzed.
                                 if (scope != invalidRetrievalScope)
                                 {
-                                    analysisInput = target.Select(d => new BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample(d.Source, new DatatypeRetrieval((RetrievalOptions)scope, 1))).ToList();
+                                    analysisInput = target.Select(d => new DependencySample(d.Source, new DatatypeRetrieval((RetrievalOptions)scope, 1))).ToList();
                                     var result = analysisInput.First(s => s.Source is ICollectionDatatypeItem);
                                     result.Source = synth;
                                 }
@@ -448,15 +448,15 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         foreach (var analysisTarget in analysesTargets)
                         {
                             var target = analysisTarget.First(x => x.Source.GetType() == parameters.Value.First().Key && x.Source.DatatypeId == parameters.Key);
-                            List<BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample>? analysisTargetToExecute = null;
+                            List<DependencySample>? analysisTargetToExecute = null;
                             // Only a Latest retrieval builds an input; any other retrieval option
                             // leaves analysisTargetToExecute null and the profile is skipped.
                             if (target.RetrievalOptions == (int)RetrievalOptions.Latest)
                             {
                                 // only one that makes sense for a synthetic output since we don't know the order of ingestion
-                                analysisTargetToExecute = new List<BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample>()
+                                analysisTargetToExecute = new List<DependencySample>()
                                 {
-                                    new BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>.DependencySample(target.Source, new DatatypeRetrieval((RetrievalOptions)target.RetrievalOptions, 1))
+                                    new DependencySample(target.Source, new DatatypeRetrieval((RetrievalOptions)target.RetrievalOptions, 1))
                                 };
                             }
 

@@ -474,8 +474,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
 
             return await ExecutePluginsAsync(async () => 
             {                
-                var plugins = await  GetPluginsAsync(ct);
-                return plugins;
+                return await GetPluginsAsync(ct);
             },
              (p) => { 
                 
@@ -488,13 +487,13 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 }
 
                 // TD board generates alert based on techbase IDs instead of datatype ID. 
-                int index = p.@Alert.Targets.IndexOf(TargetConstants.Dashboard);
+                int index = p.Alert.Targets.IndexOf(TargetConstants.Dashboard);
 
                 // IndexOf returns -1 when TargetConstants.Dashboard is absent, so only plugins
                 // that name the dashboard among their targets run.
                 if (index > -1)
                 {
-                    _log.Trace($"Datatypeid:{p.PluginId} Target:{p.@Alert.Targets[index]}");                    
+                    _log.Trace($"Datatypeid:{p.PluginId} Target:{p.Alert.Targets[index]}");                    
                     return true;
                 }
 
@@ -518,8 +517,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
         /// </summary>
         private async Task<KeyValuePair<DatatypeId, AnalysisMetadata?>[]> GetDataTypeAnalysisMetadataListAsync(IEnumerable<DatatypeId> datatypes, CancellationToken ct)
         {            
-            KeyValuePair<DatatypeId, AnalysisMetadata?>[] metadatas = await Task.WhenAll(datatypes.Select(async dt => new KeyValuePair<DatatypeId, AnalysisMetadata?>(dt, await _pluginManager.GetDatatypeAnalysisMetadataAsync(dt, ct))));
-            return metadatas;
+            return await Task.WhenAll(datatypes.Select(async dt => new KeyValuePair<DatatypeId, AnalysisMetadata?>(dt, await _pluginManager.GetDatatypeAnalysisMetadataAsync(dt, ct))));
         }
         /// <summary>
         /// Turns dependency suppliers into dependency samples grouped by info type. Suppliers
@@ -608,14 +606,14 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     
                     // In this branch every Data is a CollectionInfo, so only the collection list
                     // grows and the AnalysisInfo filter below matches nothing.
-                    var collectionResults = typedResult.Where(kv => (Type)kv.Data!.GetType()! == typeof(CollectionInfo));
+                    var collectionResults = typedResult.Where(kv => kv.Data!.GetType() == typeof(CollectionInfo));
                     if (collectionResults != null)
                     {
                         collectionDependencySamples.AddRange(collectionResults);
                         _log.Debug($"Collection metadata collectionDependencySamples:{collectionDependencySamples.Count()}");
                     }
 
-                    var analysisResults = typedResult.Where(kv => (Type)kv.Data!.GetType()! == typeof(AnalysisInfo));
+                    var analysisResults = typedResult.Where(kv => kv.Data!.GetType() == typeof(AnalysisInfo));
                     if (analysisResults != null)
                     {
                         analysisDependencySamples.AddRange(analysisResults);
@@ -673,13 +671,13 @@ namespace Torritix.TechHub.Analytics.AlertManager
                     
                     // Here every Data is an AnalysisInfo, so the CollectionInfo query is empty and
                     // only the analysis list receives samples.
-                    var collectionResults = typedResult.Where(kv => (Type)kv.Data!.GetType()! == typeof(CollectionInfo));
+                    var collectionResults = typedResult.Where(kv => kv.Data!.GetType() == typeof(CollectionInfo));
                     _log.Debug($"CollectionResults :{collectionResults.Count()}");
                     if (collectionResults != null)
                     {
                         if(collectionDependencySamples != null) collectionDependencySamples.AddRange(collectionResults);
                     }
-                    var analysisResults = typedResult.Where(kv => (Type)kv.Data!.GetType()! == typeof(AnalysisInfo));
+                    var analysisResults = typedResult.Where(kv => kv.Data!.GetType() == typeof(AnalysisInfo));
                     _log.Debug($"AnalysisResults :{analysisResults.Count()}");
                     if (analysisResults != null)
                     {
@@ -756,9 +754,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 
                 // The category comparison is exact and case-sensitive, so a category of "security"
                 // does not match.
-                var result = meta?.AlertCategory == "SECURITY";
-
-                return result;
+                return meta?.AlertCategory == "SECURITY";
             }).ToList() ?? [];
 
 
@@ -778,7 +774,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 p.State = p.ProfileId.IsEmpty ? ProfileState.Adding : ProfileState.Setting;
 
                 _log.Trace($"setting Security profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
-                IConfigurationProfile[] updatedProfiles = await _analyticsDm.SetConfigurationProfilesAsync(securityProfiles, ct);
+                await _analyticsDm.SetConfigurationProfilesAsync(securityProfiles, ct);
                 _log.Trace($"set Security profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
                 _log.Trace($"Security profile processed: {p.DatatypeId}");
             }
@@ -804,7 +800,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 p.State = p.ProfileId.IsEmpty ? ProfileState.Adding : ProfileState.Setting;
 
                 _log.Trace($"setting profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
-                IConfigurationProfile[] updatedProfiles = await _analyticsDm.SetConfigurationProfilesAsync(collectionProfiles, ct);
+                await _analyticsDm.SetConfigurationProfilesAsync(collectionProfiles, ct);
                 _log.Trace($"set profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
 
                 _log.Trace($"Profile processed: {p.DatatypeId}");
@@ -818,7 +814,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 p.State = p.ProfileId.IsEmpty ? ProfileState.Adding : ProfileState.Setting;
 
                 _log.Trace($"setting Security profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
-                IConfigurationProfile[] updatedProfiles = await _analyticsDm.SetConfigurationProfilesAsync(securityProfiles, ct);
+                await _analyticsDm.SetConfigurationProfilesAsync(securityProfiles, ct);
                 _log.Trace($"set Security profile: {p.State}({(int)p.State}) {p.DatatypeId} {p.ProfileId} {p.Name}");
                 _log.Trace($"Security profile processed: {p.DatatypeId}");
             }
@@ -1119,7 +1115,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
         {
             // Distinct removes equal results before their alert datatype ids are taken. Different
             // results that share an alert datatype still yield that id more than once.
-            IEnumerable<DatatypeId> datatypeIds = results.Distinct().Select(r => r.@Alert.AlertMetadata.AlertDatatypeId);
+            IEnumerable<DatatypeId> datatypeIds = results.Distinct().Select(r => r.Alert.AlertMetadata.AlertDatatypeId);
             // One PluginFilter is built per datatype id, and the plugin manager returns the
             // matching alerters as an async sequence.
             return _pluginManager.GetPluginsAsync(datatypeIds.Select(id => new PluginFilter(id)), ct);
@@ -1132,7 +1128,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
         /// </summary>
         public IEnumerable<AlertLocation> GetUniqueAlertLocations(IEnumerable<AlertTriggered> alerts)
         {
-            var locations = alerts.Where(a => a.@Alert is not null).Select(a => a.@Alert.AlertMetadata.AlertLocation);
+            var locations = alerts.Where(a => a.Alert is not null).Select(a => a.Alert.AlertMetadata.AlertLocation);
             List<AlertLocation> locationList = new List<AlertLocation>();
 
             foreach(AlertLocation location in locations.OfType<AlertLocation>())
@@ -1145,12 +1141,12 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 }
             }
 
-            foreach(AlertTriggered alert in alerts.Where(a => a.@Alert is not null))
+            foreach(AlertTriggered alert in alerts.Where(a => a.Alert is not null))
             {
 
                 // Alerts are changed in place: an existing location is copied with the shared
                 // list, and a missing one is created from it.
-                alert.@Alert.AlertMetadata.AlertLocation = alert.@Alert.AlertMetadata.AlertLocation?.With(locationList: locationList) 
+                alert.Alert.AlertMetadata.AlertLocation = alert.Alert.AlertMetadata.AlertLocation?.With(locationList: locationList) 
                     ?? AlertLocation.CreateFromLocationList(locationList);
             }
 
@@ -1166,9 +1162,9 @@ namespace Torritix.TechHub.Analytics.AlertManager
             List<AlertTriggered> returnList = new List<AlertTriggered>();
             foreach(AlertTriggered result in results)
             {
-                if(result.@Alert != null)
+                if(result.Alert != null)
                 {
-                    switch(result.@Alert.AlertMetadata.AlertType)
+                    switch(result.Alert.AlertMetadata.AlertType)
                     {
                         // AutoGen alerts are allowed
                         case Metadata.Interfaces.AlertType.AutoGen:
@@ -1184,7 +1180,7 @@ namespace Torritix.TechHub.Analytics.AlertManager
                         case Metadata.Interfaces.AlertType.Support:
                             // A Support alert is sent only when its targets contain
                             // TargetConstants.Result; otherwise it is dropped.
-                            if(result.@Alert.Targets.Contains(TargetConstants.Result))
+                            if(result.Alert.Targets.Contains(TargetConstants.Result))
                                 returnList.Add(result);
                             break;
 
@@ -1260,9 +1256,9 @@ namespace Torritix.TechHub.Analytics.AlertManager
             // calls skip this step until it is set again.
             if (_clearSynchronousAlertsOnStateChange)
             {
-                _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null && a.@Alert.PreventSynchronousState==false).Count()}");
-                results.RemoveAll(a => !(a.@Alert == null || a.@Alert.PreventSynchronousState==true));
-                _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null && a.@Alert.PreventSynchronousState==false).Count()}");
+                _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.Alert != null && a.Alert.PreventSynchronousState==false).Count()}");
+                results.RemoveAll(a => !(a.Alert == null || a.Alert.PreventSynchronousState==true));
+                _log.Trace($"Clear synchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.Alert != null && a.Alert.PreventSynchronousState==false).Count()}");
 
                 _clearSynchronousAlertsOnStateChange = false;
             }
@@ -1278,15 +1274,15 @@ namespace Torritix.TechHub.Analytics.AlertManager
                 // clear the alerts only when there was an alert previously
                 if (hasAlerts == true)
                     {
-                        _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null).Count()}");
-                        results.RemoveAll(a => !(a.@Alert == null || a.@Alert.PreventSynchronousState==true));
-                        _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null).Count()}");
+                        _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.before: {results.Where(a => a.Alert != null).Count()}");
+                        results.RemoveAll(a => !(a.Alert == null || a.Alert.PreventSynchronousState==true));
+                        _log.Trace($"Clear asynchronous alerts on state change - results.currentAlerts.count.after: {results.Where(a => a.Alert != null).Count()}");
                     }
                     else
                     {
-                        _log.Trace($"No Alert key present - results.currentAlerts.count.before: {results.Where(a => a.@Alert != null).Count()}");
-                        results.RemoveAll(a => a.@Alert != null);
-                        _log.Trace($"No Alert key present - results.currentAlerts.count.after: {results.Where(a => a.@Alert != null).Count()}");
+                        _log.Trace($"No Alert key present - results.currentAlerts.count.before: {results.Where(a => a.Alert != null).Count()}");
+                        results.RemoveAll(a => a.Alert != null);
+                        _log.Trace($"No Alert key present - results.currentAlerts.count.after: {results.Where(a => a.Alert != null).Count()}");
 
                     }
                     hasAlerts = false;
@@ -1391,8 +1387,8 @@ namespace Torritix.TechHub.Analytics.AlertManager
             // First, populate the alert location with the INotificationScope
             // received from the target assembly
             #pragma warning disable IDE0010
-            _currentAlerts = _currentAlerts.Select(a => { switch(a.@Alert) 
-                { case not null: a.@Alert = a.@Alert with { AlertScope = restScopes.Where(r=>r.CR.DatatypeId == a.@Alert.AlertMetadata.AlertDatatypeId).Last() }; return a; 
+            _currentAlerts = _currentAlerts.Select(a => { switch(a.Alert) 
+                { case not null: a.Alert = a.Alert with { AlertScope = restScopes.Where(r=>r.CR.DatatypeId == a.Alert.AlertMetadata.AlertDatatypeId).Last() }; return a; 
                 // Results without an Alert are passed through unchanged.
                 default: return a; } }).ToList();
             #pragma warning restore IDE0010
