@@ -69,7 +69,7 @@ using Torritix.TechHub.Sdk.Common.Utilities.Helpers;
 
 namespace Torritix.TechHub.Analytics.AlertManager
 {
-    [DtpPlugin("{9db632b8-6544-4bff-bc05-786db0b30f8f}", "Alert Manager Plugin", "Manages DTP alerts.")]
+    [DtpPlugin("{9db632b8-6544-4bff-bc05-786db0b30f8f}", Name, Description)]
     [DtpPublisher]
     [PublishedInterface(typeof(IAlertManager))]
     public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager

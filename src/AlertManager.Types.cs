@@ -23,17 +23,17 @@ using Torritix.TechHub.Sdk.Metadata;
 using Torritix.TechHub.Analytics.Common;
 
 /// <summary>An analysis results processor plugin to generate alerts based on rules.</summary>
-[DtpPlugin("{9db632b8-6544-4bff-bc05-786db0b30f8f}", "Alert Manager Plugin", "Manages DTP alerts.")]
+[DtpPlugin("{9db632b8-6544-4bff-bc05-786db0b30f8f}", Name, Description)]
 [DtpPublisher]
-[PublishedInterface(typeof(Torritix.TechHub.Analytics.AlertManager.Interfaces.IAlertManager))]
+[PublishedInterface(typeof(IAlertManager))]
 public partial class AlertManager : BaseAnalyticsManager<IAlerter, IAlertDatatypeMetadata>, IAlertManager
 {
     private static readonly AgentPluginInfo _agentPluginInfo = new()
     {
-        PluginName = "Alert Manager Plugin",
+        PluginName = Name,
         PluginGuid = Torritix.TechHub.Common.PluginInformation.Analytics.AlertManager.Guid,
         PluginVersion = "2.2.2.7456",
-        PluginDescription = "Manages DTP alerts.",
+        PluginDescription = Description,
         PluginEnabled = true,
         PluginApiVersion = "2.2.2.7456",
     };
