@@ -9,7 +9,7 @@ using Plugin = Torritix.TechHub.Analytics.AlertManager.AlertManager;
 
 namespace AlertManager.Tests;
 
-/// <summary>Computed, cached and daily alerts (jobs 2, 3 and 4).</summary>
+/// <summary>Computed, cached and daily alerts.</summary>
 public class ComputedAlertTests
 {
     private static readonly DatatypeId Memory = ExampleHost.MemoryAlert.DatatypeId;

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace AlertManager.Tests;
 
-/// <summary>Custom alert requests, default requests and datatype states (jobs 5, 6 and 7).</summary>
+/// <summary>Custom alert requests, default requests and datatype states.</summary>
 public class RequestTests
 {
     private static readonly DatatypeId Disk = ExampleHost.DiskUsageAlert.DatatypeId;

@@ -10,7 +10,7 @@ using Plugin = Torritix.TechHub.Analytics.AlertManager.AlertManager;
 
 namespace AlertManager.Tests;
 
-/// <summary>Alert subscriptions and real-time alerts (jobs 8 and 9).</summary>
+/// <summary>Alert subscriptions and real-time alerts.</summary>
 public class SubscriptionTests
 {
     private static readonly DatatypeId Memory = ExampleHost.MemoryAlert.DatatypeId;
